@@ -1,0 +1,17 @@
+using System.Collections;
+
+namespace Quest.DBAdmin.MsSql.TablePartitioning.PL
+{
+    public enum PreActionTypes
+    {
+        Split,
+        Merge
+    }
+
+    public class PreActionCollection : CollectionBase
+    {
+        public PreActionCollection()
+        {
+        }
+    }
+}
