@@ -39,27 +39,27 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL {
         #region private methods
         string Unit2String(SlidingWindowUnits unit) {
             switch (this.Unit) {
-                case SlidingWindowUnits.DAY: {
+                case SlidingWindowUnits.Day: {
                         
                         return "day";
                     }
-                case SlidingWindowUnits.MONTH: {
+                case SlidingWindowUnits.Month: {
                         
                         return "month";
                     }
-                case SlidingWindowUnits.WEEK: {
+                case SlidingWindowUnits.Week: {
                         return "week";
                     }
-                case SlidingWindowUnits.YEAR: {
+                case SlidingWindowUnits.Year: {
                         return "year";
                     }
-                case SlidingWindowUnits.HOUR: {
+                case SlidingWindowUnits.Hour: {
                         return "hour";
                     }
-                case SlidingWindowUnits.MINUTE: {
+                case SlidingWindowUnits.Minute: {
                         return "minute";
                     }
-                case SlidingWindowUnits.SECOND: {
+                case SlidingWindowUnits.Second: {
                         return "second";
                     }
                 default: {
@@ -71,31 +71,31 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL {
             string unit = string.Empty;
 
             switch (this.Unit) {
-                case SlidingWindowUnits.DAY: {
+                case SlidingWindowUnits.Day: {
                         unit = "day";
                         break;
                     }
-                case SlidingWindowUnits.MONTH: {
+                case SlidingWindowUnits.Month: {
                         unit = "month";
                         break;
                     }
-                case SlidingWindowUnits.WEEK: {
+                case SlidingWindowUnits.Week: {
                         unit = "week";
                         break;
                     }
-                case SlidingWindowUnits.YEAR: {
+                case SlidingWindowUnits.Year: {
                         unit = "year";
                         break;
                     }
-                case SlidingWindowUnits.HOUR: {
+                case SlidingWindowUnits.Hour: {
                         unit = "hour";
                         break;
                     }
-                case SlidingWindowUnits.MINUTE: {
+                case SlidingWindowUnits.Minute: {
                         unit = "minute";
                         break;
                     }
-                case SlidingWindowUnits.SECOND: {
+                case SlidingWindowUnits.Second: {
                         unit = "second";
                         break;
                     }
@@ -126,7 +126,7 @@ as
             this.m_prodDatabase = "partitioning";
             this.m_archDatabase = "partitioning";
             this.m_windowSize = 1;
-            this.m_unit = SlidingWindowUnits.MONTH;
+            this.m_unit = SlidingWindowUnits.Month;
             this.m_partitonKeyName = string.Empty;
             this.m_dateMask = string.Empty;
 

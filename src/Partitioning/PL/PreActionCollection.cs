@@ -13,5 +13,10 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL
         public PreActionCollection()
         {
         }
+
+        public int Add(PreActionBase preAction)
+        {
+            return List.Add(preAction);
+        }
     }
 }
