@@ -91,7 +91,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL
 				rdr = cmd.ExecuteReader();				
 				while (rdr.Read())
 				{
-					m_isEnabled = ((int)rdr[0] == 0);
+					m_isEnabled = (Convert.ToInt32(rdr[0]) == 0);
 				}				 
 			}
 			finally

@@ -217,8 +217,9 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL
                     object isDesc = reader["IsDescending"];
                     int precision = Convert.ToInt32(reader["precision"]);
                     int scale = Convert.ToInt32(reader["scale"]);
+                    string collation = reader["collation_name"].ToString();
 
-                    result = new Column(connection, (string)name, "KUKU", (int)user_type_id, (byte)system_type_id, (short)length, precision, scale, (bool)primaryKey, (bool)isDesc);
+                    result = new Column(connection, (string)name, collation, (int)user_type_id, (byte)system_type_id, (short)length, precision, scale, (bool)primaryKey, (bool)isDesc);
                 }
 
             }

@@ -98,6 +98,9 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL
             this.m_partitionedObject = new PartitionedObject(this, m_connection, object_id);
             this.m_indexType = indexType;
             this.m_noRecompute = false;
+            this.m_isPad = isPad;
+            this.m_ignoreDuplicate = ignoreDuplicate;
+            this.m_fillFactor = fillFactor;
         }
 
         
@@ -580,7 +583,22 @@ select (@reservedpages* 8192 / 1024.) as reserved";
         {
             get 
             {
-                return new FileGroup(m_connection, "FileGroup1");
+                SqlDataReader reader = null;
+                m_connection.Open();
+                try
+                {
+                    SqlCommand cmd = new SqlCommand(string.Format(@"select ds.data_space_id, ds.name, ds.type, ps.function_id from sys.indexes as i
+inner join sys.data_spaces as ds on ds.data_space_id=i.data_space_id
+left outer join sys.partition_schemes as ps on ps.data_space_id=i.data_space_id
+where i.object_id={0} and i.index_id={1}", m_object_id, m_index_id), m_connection.ConnectionObject);
+                    reader = cmd.ExecuteReader();
+                    return PL.Dataspace.LoadFromReader(m_connection, reader);
+                }
+                finally
+                {
+                    if (reader != null) reader.Close();
+                    m_connection.Close();
+                }
             }
  
         }
@@ -624,6 +642,7 @@ select (@reservedpages* 8192 / 1024.) as reserved";
 						as system_type_id
 		, CAST(ISNULL(ic.index_column_id, 0) AS bit) AS [InPrimaryKey]		
 		, CAST(ISNULL(ic.is_descending_key, 0) AS bit) AS [IsDescending]
+		, ISNULL(c.collation_name, N'') AS collation_name
 			from sys.columns c, sys.index_columns ic, sys.indexes i
 	where c.object_id=i.object_id
 		and ic.object_id=i.object_id

@@ -247,7 +247,7 @@ where t.object_id={0}", s_objectIDParamName);
 			if(IsNew)
 				return 0;
 
-			if(m_numRecords ==-1)
+			if(m_numRecords !=-1 && partition <= 0)
 				return m_numRecords;
 			SqlDataReader reader = null;
 			m_connection.Open();
@@ -265,6 +265,8 @@ where t.object_id={0}", s_objectIDParamName);
 				reader = command.ExecuteReader();
 				reader.Read();
 				object o = reader["num_records"];
+				if (partition > 0)
+					return (int)o;
 				m_numRecords = (int)o;
 				return m_numRecords;
 			}
@@ -645,6 +647,7 @@ where t.object_id={0}", object_id);
 					as system_type_id
 	, CAST(ISNULL(ic.index_column_id, 0) AS bit) AS [InPrimaryKey]		
 	, CAST(ISNULL(ic.is_descending_key, 0) AS bit) AS [IsDescending]
+	, ISNULL(c.collation_name, N'') AS collation_name
 		from sys.columns c, sys.tables t, sys.index_columns ic
 where c.object_id=t.object_id
 	and ic.object_id=t.object_id

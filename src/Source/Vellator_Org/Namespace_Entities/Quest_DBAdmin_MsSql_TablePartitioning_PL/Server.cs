@@ -1988,7 +1988,7 @@ s.schema_id=t.schema_id order by s.name, t.name";
 			this.m_connection.Open();
 			try
 			{
-				string maskNameToFind = this.generateSlidingJobName(table);
+				string maskNameToFind = this.GetSlidingJobNameBeginning(table) + '%';
 				SqlCommand cmd = new SqlCommand("select name from msdb..sysjobs_view where name like @jobMaskName", m_connection.ConnectionObject);
 				cmd.Parameters.AddWithValue("@jobMaskName", maskNameToFind);
 				reader = cmd.ExecuteReader();
