@@ -171,6 +171,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning
 	public interface IPartitionScheme : IBase
 	{
 		string Name { get; set; }
+		bool IsAllToSameFileGroup { get; set; }
 		bool IsNew { get; }
 		string Script { get; }
 		int NumDependants { get; }

@@ -447,10 +447,10 @@ order by s.name, i.name", m_data_space_id);
 
 #region Files to drop logic
                     int boundaryIndex = this.getBoundaryIndex(pf,  newBoundaryValue);
-                    Boundary left = (boundaryIndex > 0) 
-                        ? (pf.Type == PartitionFunctionTypes.Left) ? pf.Boundaries[boundaryIndex-1] as Boundary
-                        : newBoundaryValue 
-                        : null;
+                    Boundary left = (pf.Type == PartitionFunctionTypes.Left) 
+                        ? (boundaryIndex > 0) ? pf.Boundaries[boundaryIndex-1] as Boundary
+                        : null 
+                        : newBoundaryValue;
                     
                     Boundary right = (pf.Type == PartitionFunctionTypes.Left) 
                         ? newBoundaryValue 

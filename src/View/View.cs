@@ -435,6 +435,7 @@ group by sd.referenced_major_id", s_objectIDParamName);
 				);
 
 					
+			newTable.PartitionedColumn = partitionColumn;
 			newTable.PartitionScheme = 
 				new PartitionScheme(
 				m_connection,

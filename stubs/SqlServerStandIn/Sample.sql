@@ -35,7 +35,7 @@ insert into sys.objects values
   ('Shipments', 1005, null, 1, 0, 'U ', 'USER_TABLE'), ('Orders2011', 1006, null, 1, 0, 'U ', 'USER_TABLE'),
   ('Orders2012', 1007, null, 1, 0, 'U ', 'USER_TABLE'), ('vOrders', 1008, null, 1, 0, 'V ', 'VIEW'),
   ('PK_Orders', 1101, null, 1, 1001, 'PK', 'PRIMARY_KEY_CONSTRAINT'),
-  ('PK_Customers', 1102, null, 1, 1003, 'PK', 'PRIMARY_KEY_CONSTRAINT');
+  ('PK_Customers_1', 1102, null, 1, 1003, 'PK', 'PRIMARY_KEY_CONSTRAINT');
 create view sys.tables as select name, object_id, principal_id, schema_id, parent_object_id, type, type_desc from objects where type = 'U';
 create view sys.views as select name, object_id, principal_id, schema_id, parent_object_id, type, type_desc from objects where type = 'V';
 
@@ -88,7 +88,7 @@ insert into sys.indexes values
   (1001, 'PK_Orders', 1, 1, 'CLUSTERED', 1, 65601, 0, 1, 0, 0, 0),
   (1001, 'IX_Orders_CustomerID', 2, 2, 'NONCLUSTERED', 0, 65601, 0, 0, 80, 1, 0),
   (1002, null, 0, 0, 'HEAP', 0, 65602, 0, 0, 0, 0, 0),
-  (1003, 'PK_Customers', 1, 1, 'CLUSTERED', 1, 1, 0, 1, 0, 0, 0),
+  (1003, 'PK_Customers_1', 1, 1, 'CLUSTERED', 1, 1, 0, 1, 0, 0, 0),
   (1003, 'IX_Customers_Name', 2, 2, 'NONCLUSTERED', 0, 1, 0, 0, 0, 0, 0),
   (1004, null, 0, 0, 'HEAP', 0, 2, 0, 0, 0, 0, 0),
   (1005, null, 0, 0, 'HEAP', 0, 1, 0, 0, 0, 0, 0),
@@ -153,9 +153,9 @@ create table dbo.OrdersStaging(OrderID int, OrderDate datetime, CustomerID int, 
 create table dbo.Shipments(ShipmentID int, ShipDay char(8));
 insert into dbo.Shipments values (1, '20110315'), (2, '20120704'), (3, '20121225'), (4, '20130101');
 create table dbo.Orders2011(OrderID int, OrderDate datetime, CustomerID int, Amount decimal(10,2));
-insert into dbo.Orders2011 select * from dbo.Orders where OrderDate < '2012';
+insert into dbo.Orders2011 select * from dbo.Orders where OrderDate < '2012-01-01 00:00:00.000';
 create table dbo.Orders2012(OrderID int, OrderDate datetime, CustomerID int, Amount decimal(10,2));
-insert into dbo.Orders2012 select * from dbo.Orders where OrderDate >= '2012' and OrderDate < '2013';
+insert into dbo.Orders2012 select * from dbo.Orders where OrderDate >= '2012-01-01 00:00:00.000' and OrderDate < '2013-01-01 00:00:00.000';
 
 -- msdb and master
 create table msdb.sysjobs_view(job_id nvarchar(36), name sysname, enabled tinyint, description nvarchar(512));

@@ -348,7 +348,7 @@ sealed class SqlEngine
 		for (int i = 2; i + 1 < words.Count && words[i].Text == "."; i += 2) proc = words[i + 1].Name.ToLowerInvariant();
 		var args = new List<object>();
 		foreach (var t in words.SkipWhile(t => !string.Equals(t.Name, proc, StringComparison.OrdinalIgnoreCase)).Skip(1).Where(t => t.Text != ","))
-			args.Add(t.Kind == TokenKind.Variable ? variables.GetValueOrDefault(t.Text) : t.Kind == TokenKind.String ? t.Text.Trim('\'').Replace("''", "'") : t.Text);
+			args.Add(t.Kind == TokenKind.Variable ? variables.GetValueOrDefault(t.Text) : t.Kind == TokenKind.String ? t.Name : t.Text);
 		switch (proc)
 		{
 			case "xp_msver":

@@ -14,7 +14,8 @@ sealed class Token
 	public Token(TokenKind kind, string text) { Kind = kind; Text = text; }
 
 	/// <summary>Identifier without its brackets or quotes.</summary>
-	public string Name => Kind == TokenKind.Quoted ? Text.Substring(1, Text.Length - 2).Replace("]]", "]") : Text;
+	public string Name => Kind == TokenKind.Quoted ? Text.Substring(1, Text.Length - 2).Replace("]]", "]")
+		: Kind == TokenKind.String ? Text.Substring(Text.IndexOf('\'') + 1, Text.Length - Text.IndexOf('\'') - 2).Replace("''", "'") : Text;
 
 	public bool Is(string word) => (Kind == TokenKind.Word) && string.Equals(Text, word, StringComparison.OrdinalIgnoreCase);
 
@@ -51,10 +52,7 @@ static class SqlText
 			}
 			else if (c == '\'' || ((c == 'N' || c == 'n') && i + 1 < sql.Length && sql[i + 1] == '\''))
 			{
-				// N'...' is written as a plain SQLite string.
-				i = c == '\'' ? i : i + 1;
-				int from = i;
-				i++;
+				i = c == '\'' ? i + 1 : i + 2;
 				while (i < sql.Length)
 				{
 					if (sql[i] == '\'')
@@ -65,7 +63,7 @@ static class SqlText
 					i++;
 				}
 				i = Math.Min(i + 1, sql.Length);
-				tokens.Add(new Token(TokenKind.String, sql.Substring(from, i - from)));
+				tokens.Add(new Token(TokenKind.String, sql.Substring(start, i - start)));
 			}
 			else if (c == '[' || c == '"')
 			{
@@ -171,6 +169,9 @@ static class SqlText
 		{
 			var t = tokens[i];
 			int n1 = Next(tokens, i + 1);
+			// N'...' is a plain SQLite string.
+			if (t.Kind == TokenKind.String && t.Text[0] != '\'')
+				tokens[i] = new Token(TokenKind.String, t.Text.Substring(1));
 			// ISNULL(a, b) is a postfix operator in SQLite: call ifnull instead.
 			if (t.Is("isnull") && n1 >= 0 && tokens[n1].Text == "(")
 			{

@@ -139,7 +139,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 			Assert.Equal("PS_Orders", index.PartitionScheme.Name);
 			Assert.Equal(3, index.Partitions.Count);
 			Assert.Equal((80, true), (index.FillFactor, index.IsPad));
-			Assert.Equal("PRIMARY", h.Table("Customers").GetIndex("PK_Customers").Dataspace.Name);
+			Assert.Equal("PRIMARY", h.Table("Customers").GetIndex("PK_Customers_1").Dataspace.Name);
 
 			var files = h.FileGroup("FG2012").Files.Cast<IFile>().Single();
 			Assert.Equal(("Sales_2012", FileGrowthTypes.Percent, 10L, 256L, 2560L), (files.Name, files.FileGrowthType, files.FileGrowth, files.FileSize, files.MaximumFileSize));

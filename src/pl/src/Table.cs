@@ -658,6 +658,10 @@ where c.object_id=t.object_id
 				}
 				return m_partitionedColumn;
 			}
+			internal set
+			{
+				m_partitionedColumn = value;
+			}
 		}
 		public IPartitionCollection Partitions
 		{
