@@ -35,6 +35,20 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 			return null;
 		}
 
+		/// <summary>A RANGE LEFT int function on the given boundaries and a scheme over the given filegroups.</summary>
+		public IPartitionScheme NewScheme(string name, int[] boundaries, params IFileGroup[] fileGroups)
+		{
+			var f = Server.CreatePartitionFunction("PF_" + name, PartitionFunctionTypes.Left, "int", null, 4, 10, 0, 56);
+			foreach (int b in boundaries) f.Boundaries.AddBoundaryValue(b);
+			var s = Server.CreatePartitionScheme(f);
+			s.Name = "PS_" + name;
+			foreach (var fg in fileGroups) s.FileGroups.Add(fg);
+			return s;
+		}
+
+		/// <summary>A script with the line ends the library writes in both forms made one.</summary>
+		public static string N(string s) => s.Replace("\r\n", "\n");
+
 		public static T Item<T>(System.Collections.IEnumerable list, Func<T, bool> match) => list.Cast<T>().First(match);
 
 		public void Dispose()

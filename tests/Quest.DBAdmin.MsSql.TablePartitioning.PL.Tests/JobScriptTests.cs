@@ -10,20 +10,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		readonly Host h = new Host();
 		public void Dispose() => h.Dispose();
 
-		static string N(string s) => s.Replace("\r\n", "\n");
-
 		static string Types(IOperationCollection ops) => string.Join(",", ops.Cast<IOperation>().Select(o => o.Type));
-
-		/// <summary>A RANGE LEFT int function on the given boundaries and a scheme over the given filegroups.</summary>
-		IPartitionScheme NewScheme(string name, int[] boundaries, params IFileGroup[] fileGroups)
-		{
-			var f = h.Server.CreatePartitionFunction("PF_" + name, PartitionFunctionTypes.Left, "int", null, 4, 10, 0, 56);
-			foreach (int b in boundaries) f.Boundaries.AddBoundaryValue(b);
-			var s = h.Server.CreatePartitionScheme(f);
-			s.Name = "PS_" + name;
-			foreach (var fg in fileGroups) s.FileGroups.Add(fg);
-			return s;
-		}
 
 		[Fact]
 		public void Job5_DesignNewStorage()
@@ -31,34 +18,34 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 			var fg = h.Server.FileGroups.Add("FGNew");
 			fg.Files.Add("New1", "/data/New1.ndf", FileGrowthTypes.Kilobyte, 512, 1024, 8192);
 			fg.Files.Add("New2", "/data/New2.ndf", FileGrowthTypes.Percent, 10, 1024, 0);
-			string fgScript = N(fg.Script(h.Database));
-			Assert.Contains("ALTER DATABASE [Sales] ADD FILEGROUP [FGNew]", N(fgScript));
-			Assert.Contains("NAME = N'New1',\n FILENAME = N'/data/New1.ndf',\n SIZE = 1024KB,\n MAXSIZE = 8192KB,\n FILEGROWTH=512KB)\n TO FILEGROUP [FGNew]", N(fgScript));
-			Assert.Contains("SIZE = 1024KB,\n FILEGROWTH=10%)", N(fgScript));
+			string fgScript = Host.N(fg.Script(h.Database));
+			Assert.Contains("ALTER DATABASE [Sales] ADD FILEGROUP [FGNew]", Host.N(fgScript));
+			Assert.Contains("NAME = N'New1',\n FILENAME = N'/data/New1.ndf',\n SIZE = 1024KB,\n MAXSIZE = 8192KB,\n FILEGROWTH=512KB)\n TO FILEGROUP [FGNew]", Host.N(fgScript));
+			Assert.Contains("SIZE = 1024KB,\n FILEGROWTH=10%)", Host.N(fgScript));
 
 			var byDate = h.Server.CreatePartitionFunction("PF_Date", PartitionFunctionTypes.Right, "datetime", null, 8, 23, 3, 61);
 			byDate.Boundaries.AddBoundaryValue(new DateTime(2014, 1, 1));
-			Assert.Equal("CREATE PARTITION FUNCTION [PF_Date](datetime)\nAS RANGE RIGHT\nFOR VALUES ('20140101 00:00:00.000')\nGO\n\n", N(byDate.Script));
+			Assert.Equal("CREATE PARTITION FUNCTION [PF_Date](datetime)\nAS RANGE RIGHT\nFOR VALUES ('20140101 00:00:00.000')\nGO\n\n", Host.N(byDate.Script));
 			var byName = h.Server.CreatePartitionFunction("PF_Name", PartitionFunctionTypes.Left, "nvarchar", "Latin1_General_CI_AS", 50, 0, 0, 231);
 			byName.Boundaries.AddBoundaryValue("M'x");
-			Assert.StartsWith("CREATE PARTITION FUNCTION [PF_Name](nvarchar (50) COLLATE Latin1_General_CI_AS )\nAS RANGE LEFT\nFOR VALUES ('M''x')", N(byName.Script));
+			Assert.StartsWith("CREATE PARTITION FUNCTION [PF_Name](nvarchar (50) COLLATE Latin1_General_CI_AS )\nAS RANGE LEFT\nFOR VALUES ('M''x')", Host.N(byName.Script));
 			var byAmount = h.Server.CreatePartitionFunction("PF_Amount", PartitionFunctionTypes.Left, "decimal", null, 9, 10, 2, 106);
 			byAmount.Boundaries.AddBoundaryValue(100.5m);
-			Assert.StartsWith("CREATE PARTITION FUNCTION [PF_Amount](decimal (10,2))\nAS RANGE LEFT\nFOR VALUES (100.5)", N(byAmount.Script));
+			Assert.StartsWith("CREATE PARTITION FUNCTION [PF_Amount](decimal (10,2))\nAS RANGE LEFT\nFOR VALUES (100.5)", Host.N(byAmount.Script));
 
-			var scheme = NewScheme("Id", new[] { 10 }, h.FileGroup("FG2011"), fg);
-			Assert.StartsWith("CREATE PARTITION SCHEME [PS_Id]\nAS PARTITION [PF_Id] \nTO ([FG2011], [FGNew])", N(scheme.Script));
+			var scheme = h.NewScheme("Id", new[] { 10 }, h.FileGroup("FG2011"), fg);
+			Assert.StartsWith("CREATE PARTITION SCHEME [PS_Id]\nAS PARTITION [PF_Id] \nTO ([FG2011], [FGNew])", Host.N(scheme.Script));
 			var all = h.Server.CreatePartitionScheme(byDate);
 			all.Name = "PS_All";
 			all.IsAllToSameFileGroup = true;
 			all.FileGroups.Add(h.FileGroup("PRIMARY"));
-			Assert.StartsWith("CREATE PARTITION SCHEME [PS_All]\nAS PARTITION [PF_Date] \nALL TO ([PRIMARY])", N(all.Script));
+			Assert.StartsWith("CREATE PARTITION SCHEME [PS_All]\nAS PARTITION [PF_Date] \nALL TO ([PRIMARY])", Host.N(all.Script));
 		}
 
 		[Fact]
 		public void Job5_SchemeNeedsAFileGroupForEachPartition()
 		{
-			var scheme = NewScheme("Id", new[] { 10, 20 }, h.FileGroup("FG2011"), h.FileGroup("FG2012"));
+			var scheme = h.NewScheme("Id", new[] { 10, 20 }, h.FileGroup("FG2011"), h.FileGroup("FG2012"));
 			var ex = Assert.Throws<ApplicationException>(() => scheme.Script);
 			Assert.Equal("The number of filegroups cannot be less than the number of partitions.", ex.Message);
 			scheme.IsAllToSameFileGroup = true;
@@ -84,23 +71,23 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 			var fg = h.Server.FileGroups.Add("FGNew");
 			fg.Files.Add("New1", "/data/New1.ndf", FileGrowthTypes.Kilobyte, 512, 1024, 0);
 			var customers = h.Table("Customers");
-			var scheme = NewScheme("Customers", new[] { 3 }, h.FileGroup("FG2011"), fg);
+			var scheme = h.NewScheme("Customers", new[] { 3 }, h.FileGroup("FG2011"), fg);
 			h.Server.PartitionTable(customers, scheme, (IColumn)customers.Columns[0], null, out var ops, out var script);
 			Assert.Equal("OpenLog,UseDatabase,CloseTransaction,AddFilegroup,AddFileGroupFile,Transaction,CreatePartitionFunction,CreatePartitionScheme,ClusteredIndex,CreateIndex,CloseLog", Types(ops));
-			Assert.Contains("ALTER DATABASE [Sales] ADD FILEGROUP [FGNew]", N(script));
-			Assert.Contains("CREATE PARTITION FUNCTION [PF_Customers](int)\nAS RANGE LEFT\nFOR VALUES (3)", N(script));
-			Assert.Contains("CREATE UNIQUE CLUSTERED INDEX [PK_Customers_1]\nON [dbo].[Customers]([CustomerID] ASC)\nWITH DROP_EXISTING\nON [PS_Customers]([CustomerID])", N(script));
+			Assert.Contains("ALTER DATABASE [Sales] ADD FILEGROUP [FGNew]", Host.N(script));
+			Assert.Contains("CREATE PARTITION FUNCTION [PF_Customers](int)\nAS RANGE LEFT\nFOR VALUES (3)", Host.N(script));
+			Assert.Contains("CREATE UNIQUE CLUSTERED INDEX [PK_Customers_1]\nON [dbo].[Customers]([CustomerID] ASC)\nWITH DROP_EXISTING\nON [PS_Customers]([CustomerID])", Host.N(script));
 		}
 
 		[Fact]
 		public void Job6_PartitionAHeapThroughATemporaryIndex()
 		{
 			var shipments = h.Table("Shipments");
-			var scheme = NewScheme("Ship", new[] { 2 }, h.FileGroup("FG2011"), h.FileGroup("FG2012"));
+			var scheme = h.NewScheme("Ship", new[] { 2 }, h.FileGroup("FG2011"), h.FileGroup("FG2012"));
 			h.Server.PartitionTable(shipments, scheme, (IColumn)shipments.Columns[0], null, out var ops, out var script);
-			var create = System.Text.RegularExpressions.Regex.Match(N(script), @"CREATE  CLUSTERED INDEX \[(index_[0-9a-f-]+)\]\nON \[dbo\]\.\[Shipments\]\(\[ShipmentID\] ASC\)\nON \[PS_Ship\]\(\[ShipmentID\]\)");
-			Assert.True(create.Success, N(script));
-			Assert.Contains("DROP INDEX [" + create.Groups[1].Value + "] ON [dbo].[Shipments]", N(script));
+			var create = System.Text.RegularExpressions.Regex.Match(Host.N(script), @"CREATE  CLUSTERED INDEX \[(index_[0-9a-f-]+)\]\nON \[dbo\]\.\[Shipments\]\(\[ShipmentID\] ASC\)\nON \[PS_Ship\]\(\[ShipmentID\]\)");
+			Assert.True(create.Success, Host.N(script));
+			Assert.Contains("DROP INDEX [" + create.Groups[1].Value + "] ON [dbo].[Shipments]", Host.N(script));
 			Assert.EndsWith("CreateIndex,DropIndex,CloseLog", Types(ops));
 		}
 
@@ -111,21 +98,21 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 			var key = (IColumn)customers.Columns[0];
 			var align = h.Server.CreatePartitionedObjectCollection();
 			align.Add(customers.GetIndex("IX_Customers_Name"));
-			var scheme = NewScheme("Customers", new[] { 3 }, h.FileGroup("FG2011"), h.FileGroup("FG2012"));
+			var scheme = h.NewScheme("Customers", new[] { 3 }, h.FileGroup("FG2011"), h.FileGroup("FG2012"));
 			h.Server.PartitionTable(customers, scheme, key, align, false, null, out var ops, out var script);
-			Assert.Contains("CREATE  NONCLUSTERED INDEX [IX_Customers_Name]\nON [dbo].[Customers]([Name] DESC)\nWITH DROP_EXISTING\nON [PS_Customers]([CustomerID])", N(script));
+			Assert.Contains("CREATE  NONCLUSTERED INDEX [IX_Customers_Name]\nON [dbo].[Customers]([Name] DESC)\nWITH DROP_EXISTING\nON [PS_Customers]([CustomerID])", Host.N(script));
 
 			h.Server.PartitionTable(customers, scheme, key, align, true, null, out ops, out script);
-			Assert.Contains("CREATE PARTITION FUNCTION [PF_IX_Customers_Name_int_1](int)", N(script));
-			Assert.Contains("CREATE PARTITION SCHEME [PS_IX_Customers_Name_int_1]\nAS PARTITION [PF_IX_Customers_Name_int_1] \nTO ([FG2011], [FG2012])", N(script));
-			Assert.Contains("WITH DROP_EXISTING\nON [PS_IX_Customers_Name_int_1]([CustomerID])", N(script));
+			Assert.Contains("CREATE PARTITION FUNCTION [PF_IX_Customers_Name_int_1](int)", Host.N(script));
+			Assert.Contains("CREATE PARTITION SCHEME [PS_IX_Customers_Name_int_1]\nAS PARTITION [PF_IX_Customers_Name_int_1] \nTO ([FG2011], [FG2012])", Host.N(script));
+			Assert.Contains("WITH DROP_EXISTING\nON [PS_IX_Customers_Name_int_1]([CustomerID])", Host.N(script));
 		}
 
 		[Fact]
 		public void Job6_ClusteredIndexWithoutThePartitionColumnIsRefused()
 		{
 			var customers = h.Table("Customers");
-			var scheme = NewScheme("Customers", new[] { 3 }, h.FileGroup("FG2011"), h.FileGroup("FG2012"));
+			var scheme = h.NewScheme("Customers", new[] { 3 }, h.FileGroup("FG2011"), h.FileGroup("FG2012"));
 			var ex = Assert.Throws<ApplicationException>(() => h.Server.PartitionTable(customers, scheme, (IColumn)customers.Columns[1], null, out _, out _));
 			Assert.Equal("The Customers already contains clustered index that does not include field Name. This case currently is not supported.", ex.Message);
 		}
@@ -134,9 +121,9 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		public void Job7_PartitionAnIndex()
 		{
 			var customers = h.Table("Customers");
-			var scheme = NewScheme("Customers", new[] { 3 }, h.FileGroup("FG2011"), h.FileGroup("FG2012"));
+			var scheme = h.NewScheme("Customers", new[] { 3 }, h.FileGroup("FG2011"), h.FileGroup("FG2012"));
 			h.Server.PartitionIndex(customers.GetIndex("IX_Customers_Name"), scheme, (IColumn)customers.Columns[0], null, out var ops, out var script);
-			Assert.Contains("CREATE  NONCLUSTERED INDEX [IX_Customers_Name]\nON [dbo].[Customers]([Name] DESC)\nWITH DROP_EXISTING\nON [PS_Customers]([CustomerID])", N(script));
+			Assert.Contains("CREATE  NONCLUSTERED INDEX [IX_Customers_Name]\nON [dbo].[Customers]([Name] DESC)\nWITH DROP_EXISTING\nON [PS_Customers]([CustomerID])", Host.N(script));
 			Assert.Equal("OpenLog,UseDatabase,Transaction,CreatePartitionFunction,CreatePartitionScheme,Partition,CreateIndex,CloseLog", Types(ops));
 		}
 
@@ -144,10 +131,10 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		public void Job8_UnpartitionATable()
 		{
 			h.Server.UnpartitionTable(h.Table("Orders"), h.FileGroup("FGArchive"), null, out var ops, out var script);
-			script = N(script);
+			script = Host.N(script);
 			int delete = script.IndexOf("exec msdb..sp_delete_job @job_name='qcm_mSlWSc_Sales.dbo.Orders'");
 			int rebuild = script.IndexOf("CREATE UNIQUE CLUSTERED INDEX [PK_Orders]\nON [dbo].[Orders]([OrderDate] ASC,[OrderID] ASC)\nWITH DROP_EXISTING\nON [FGArchive]");
-			Assert.True(delete > 0 && rebuild > delete, N(script));
+			Assert.True(delete > 0 && rebuild > delete, Host.N(script));
 			Assert.Equal("OpenLog,UseDatabase,Transaction,ClusteredIndex,ScriptJob,CreateIndex,CloseLog", Types(ops));
 		}
 
@@ -155,7 +142,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		public void Job9_UnpartitionAnIndex()
 		{
 			h.Server.UnpartitionIndex(h.Table("Orders").GetIndex("IX_Orders_CustomerID"), h.FileGroup("FGArchive"), null, out var ops, out var script);
-			Assert.Contains("CREATE  NONCLUSTERED INDEX [IX_Orders_CustomerID]\nON [dbo].[Orders]([CustomerID] ASC) INCLUDE([Amount], [OrderDate])\nWITH PAD_INDEX, FILLFACTOR=80 , DROP_EXISTING\nON [FGArchive]", N(script));
+			Assert.Contains("CREATE  NONCLUSTERED INDEX [IX_Orders_CustomerID]\nON [dbo].[Orders]([CustomerID] ASC) INCLUDE([Amount], [OrderDate])\nWITH PAD_INDEX, FILLFACTOR=80 , DROP_EXISTING\nON [FGArchive]", Host.N(script));
 			Assert.Equal("OpenLog,UseDatabase,Transaction,Partition,CreateIndex,CloseLog", Types(ops));
 		}
 
@@ -168,7 +155,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 			h.Server.Split(orders);
 			Assert.Equal("USE [Sales]\nGO\n\nALTER PARTITION SCHEME [PS_Orders] NEXT USED[FGArchive]\nGO\n\n" +
 				"ALTER PARTITION FUNCTION [PF_Orders_OrderDate]() SPLIT RANGE('20140101 00:00:00.000')\nGO\n\n" +
-				"ALTER PARTITION FUNCTION [PF_Orders_OrderDate]() MERGE RANGE('20120101 00:00:00.000')\nGO\n\n", N(h.Server.Script));
+				"ALTER PARTITION FUNCTION [PF_Orders_OrderDate]() MERGE RANGE('20120101 00:00:00.000')\nGO\n\n", Host.N(h.Server.Script));
 			var ops = h.Server.Operations;
 			Assert.Equal("OpenLog,UseDatabase,Transaction,SplitPartition,AlterScheme,AlterScheme,MergePartition,AlterScheme,CloseLog", Types(ops));
 			// split: rows from the new boundary on move to FGArchive; merge: the second partition's rows join FG2011
@@ -180,7 +167,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 			h.Server.Reset(orders);
 			Assert.Empty(h.Server.Operations);
 			h.Server.Merge(orders);
-			Assert.Equal("USE [Sales]\nGO\n\n", N(h.Server.Script));
+			Assert.Equal("USE [Sales]\nGO\n\n", Host.N(h.Server.Script));
 		}
 
 		[Fact]
@@ -190,11 +177,11 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 			events.PartitionScheme.Split(250, h.FileGroup("FGArchive"));
 			events.PartitionScheme.Merge(100);
 			h.Server.MergeIndex(h.Table("Orders").GetIndex("PK_Orders"));
-			Assert.DoesNotContain("RANGE", N(h.Server.Script));
+			Assert.DoesNotContain("RANGE", Host.N(h.Server.Script));
 			h.Server.ResetScript();
 			h.Server.Split(events);
-			Assert.Contains("ALTER PARTITION FUNCTION [PF_Events_EventID]() SPLIT RANGE(250)", N(h.Server.Script));
-			Assert.Contains("ALTER PARTITION FUNCTION [PF_Events_EventID]() MERGE RANGE(100)", N(h.Server.Script));
+			Assert.Contains("ALTER PARTITION FUNCTION [PF_Events_EventID]() SPLIT RANGE(250)", Host.N(h.Server.Script));
+			Assert.Contains("ALTER PARTITION FUNCTION [PF_Events_EventID]() MERGE RANGE(100)", Host.N(h.Server.Script));
 			var ops = h.Server.Operations;
 			var merge = (EstimationUnit)((IList)h.Database.GetEstimationUnits(ops)[1])[0];
 			Assert.Equal("FG2011", merge.Filegroup.Name);
@@ -210,10 +197,10 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 			Assert.Equal(ValidateSwitchResults.DestinationHasRows, h.Server.ValidateSwitch(h.Table("OrdersStaging"), h.Table("Events"), 3));
 
 			h.Server.Switch(orders, 1, h.Table("OrdersStaging"), 0, null, null, out var ops, out var script);
-			Assert.Equal("USE [Sales]\nGO\n\nALTER TABLE [dbo].[Orders] SWITCH PARTITION 1 TO [dbo].[OrdersStaging]\nGO\n\n", N(script));
+			Assert.Equal("USE [Sales]\nGO\n\nALTER TABLE [dbo].[Orders] SWITCH PARTITION 1 TO [dbo].[OrdersStaging]\nGO\n\n", Host.N(script));
 			h.Server.Switch(orders, 2, null, 0, null, "Orders_2012", out ops, out script);
-			Assert.Contains("CREATE TABLE [dbo].[Orders_2012] ([OrderID] int, [OrderDate] datetime, [CustomerID] int, [Amount] decimal(10, 2))", N(script));
-			Assert.Contains("ALTER TABLE [dbo].[Orders] SWITCH PARTITION 2 TO [dbo].[Orders_2012]", N(script));
+			Assert.Contains("CREATE TABLE [dbo].[Orders_2012] ([OrderID] int, [OrderDate] datetime, [CustomerID] int, [Amount] decimal(10, 2))", Host.N(script));
+			Assert.Contains("ALTER TABLE [dbo].[Orders] SWITCH PARTITION 2 TO [dbo].[Orders_2012]", Host.N(script));
 			Assert.Equal("OpenLog,UseDatabase,Transaction,Table,Switch,CloseLog", Types(ops));
 		}
 
@@ -235,11 +222,11 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 			Assert.Equal("qcm_miu_dbo.Orders.IX_Orders_CustomerID", ((IOperation)ops[1]).ObjectName);
 			h.Server.ExecuteScript(ops);
 			string job = h.Sql.Statements.Single();
-			Assert.Contains("@job_name = N'qcm_miu_dbo.Orders.IX_Orders_CustomerID'", N(job));
-			Assert.Contains("@description = N'Unpartitions an index (dbo.Orders.IX_Orders_CustomerID)'", N(job));
-			Assert.Contains("@delete_level = 1, @notify_level_email = 3, @notify_email_operator_name = 'DBA Team' , @notify_level_netsend = 3, @notify_netsend_operator_name = 'On-call' , @notify_level_page = 3", N(job));
-			Assert.Contains(N("@command = N'" + script.Replace("'", "''") + "'"), N(job));
-			Assert.Contains("@freq_type = 8, @freq_interval = 2, @active_start_date = 20140506, @active_start_time = 223000, @freq_recurrence_factor=1", N(job));
+			Assert.Contains("@job_name = N'qcm_miu_dbo.Orders.IX_Orders_CustomerID'", Host.N(job));
+			Assert.Contains("@description = N'Unpartitions an index (dbo.Orders.IX_Orders_CustomerID)'", Host.N(job));
+			Assert.Contains("@delete_level = 1, @notify_level_email = 3, @notify_email_operator_name = 'DBA Team' , @notify_level_netsend = 3, @notify_netsend_operator_name = 'On-call' , @notify_level_page = 3", Host.N(job));
+			Assert.Contains(Host.N("@command = N'" + script.Replace("'", "''") + "'"), Host.N(job));
+			Assert.Contains("@freq_type = 8, @freq_interval = 2, @active_start_date = 20140506, @active_start_time = 223000, @freq_recurrence_factor=1", Host.N(job));
 
 			var orders = h.Table("Orders");
 			orders.PartitionScheme.Merge(new DateTime(2012, 1, 1));
@@ -253,13 +240,13 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		public void Job14_ConvertAPartitionedViewToATable()
 		{
 			var view = (IPartitionedView)h.Database.PartitionedViews[0];
-			Assert.Equal("CREATE VIEW [dbo].[vOrders] AS\n    SELECT * FROM [dbo].[Orders2011]\nUNION ALL\n    SELECT * FROM [dbo].[Orders2012]\n", N(view.Script));
+			Assert.Equal("CREATE VIEW [dbo].[vOrders] AS\n    SELECT * FROM [dbo].[Orders2011]\nUNION ALL\n    SELECT * FROM [dbo].[Orders2012]\n", Host.N(view.Script));
 			var table = view.ConvertToPartitionedTable((IColumn)view.Columns[0]);
 			h.Server.ConvertPartitionedViewToTable(table);
 			Assert.Equal("CREATE PARTITION FUNCTION [PF_vOrders_int_1](int)\nAS RANGE LEFT\nFOR VALUES (10)\nGO\n\n" +
 				"CREATE PARTITION SCHEME [PS_vOrders_int_1]\nAS PARTITION [PF_vOrders_int_1] \nTO ([FG2011], [FG2012])\nGO\n\n" +
 				"CREATE TABLE [dbo].[vOrders]([OrderID] int, [OrderDate] datetime, [CustomerID] int, [Amount] decimal(10, 2))\nON [PS_vOrders_int_1]([OrderID])\nGO\n\n",
-				N(h.Server.Script));
+				Host.N(h.Server.Script));
 		}
 	}
 }

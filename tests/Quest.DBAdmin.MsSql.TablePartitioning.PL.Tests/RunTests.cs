@@ -11,19 +11,6 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		readonly Host h = new Host();
 		public void Dispose() => h.Dispose();
 
-		static string N(string s) => s.Replace("\r\n", "\n");
-
-		IPartitionScheme CustomersScheme(IFileGroup second)
-		{
-			var f = h.Server.CreatePartitionFunction("PF_Customers", PartitionFunctionTypes.Left, "int", null, 4, 10, 0, 56);
-			f.Boundaries.AddBoundaryValue(3);
-			var s = h.Server.CreatePartitionScheme(f);
-			s.Name = "PS_Customers";
-			s.FileGroups.Add(h.FileGroup("FG2011"));
-			s.FileGroups.Add(second);
-			return s;
-		}
-
 		[Fact]
 		public void Job13_SlidingWindowWithANewArchiveTable()
 		{
@@ -34,7 +21,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 
 			h.Server.MakeSlidingWindowScenario2(orders, null, orders.PartitionedColumn, orders.PartitionScheme, new DateTime(2014, 1, 1), 1,
 				SlidingWindowUnits.Month, true, "Orders_Archive", null, out var ops, out var script, out var jobScript, out var jobName);
-			script = N(script);
+			script = Host.N(script);
 			Assert.Equal("qcm_mSlWSc_Sales.dbo.Orders_1", jobName);
 			Assert.Contains("CREATE TABLE [dbo].[Orders_Archive] ([OrderID] int, [OrderDate] datetime, [CustomerID] int, [Amount] decimal(10, 2))", script);
 			Assert.Contains("CREATE PARTITION FUNCTION [PF_Orders_Archive_datetime_1](datetime)\nAS RANGE LEFT\nFOR VALUES ('20131201 00:00:00.000')", script);
@@ -55,7 +42,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 			var orders = h.Table("Orders");
 			h.Server.MakeSlidingWindowScenario2(orders, h.Table("OrdersStaging"), orders.PartitionedColumn, orders.PartitionScheme, new DateTime(2014, 1, 1), 2,
 				SlidingWindowUnits.Week, false, null, null, out var ops, out var script, out var jobScript, out var jobName);
-			Assert.Contains("FOR VALUES ('20131218 00:00:00.000')", N(script));
+			Assert.Contains("FOR VALUES ('20131218 00:00:00.000')", Host.N(script));
 			Assert.Contains("DROP INDEX", script);
 			Assert.Contains("@freq_type = 8, @freq_interval = 8, @active_start_date = 20140115, @active_start_time = 0, @freq_recurrence_factor=2", jobScript);
 		}
@@ -73,7 +60,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 			foreach (var name in new[] { "FG2011", "FG2012", "FG2013" }) scheme.FileGroups.Add(h.FileGroup(name));
 			h.Server.MakeSlidingWindowScenario2(shipments, null, key, scheme, new DateTime(2014, 1, 1), 1,
 				SlidingWindowUnits.Year, false, "Shipments_Archive", "yyyymmdd", out var ops, out var script, out var jobScript, out var jobName);
-			script = N(script);
+			script = Host.N(script);
 			int function = script.IndexOf("CREATE PARTITION FUNCTION [PF_Ship](char (8))\nAS RANGE RIGHT\nFOR VALUES ('20120101', '20130101')");
 			int archive = script.IndexOf("CREATE PARTITION FUNCTION [PF_Shipments_Archive_char_1](char (8) COLLATE SQL_Latin1_General_CP1_CI_AS )\nAS RANGE LEFT\nFOR VALUES ('20130101')");
 			Assert.True(function >= 0 && archive > function, script);
@@ -94,7 +81,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 			var fg = h.Server.FileGroups.Add("FGNew");
 			fg.Files.Add("New1", Path.Combine(h.Sql.DataFolder, "New1.ndf"), FileGrowthTypes.Kilobyte, 512, 1024, 0);
 			var customers = h.Table("Customers");
-			h.Server.PartitionTable(customers, CustomersScheme(fg), (IColumn)customers.Columns[0], null, out var ops, out _);
+			h.Server.PartitionTable(customers, h.NewScheme("Customers", new[] { 3 }, h.FileGroup("FG2011"), fg), (IColumn)customers.Columns[0], null, out var ops, out _);
 			var units = ((IList)h.Database.GetEstimationUnits(ops).Cast<IList>().Single()).Cast<IEstimationUnit>().ToList();
 			// Customers: 5 rows in 16 KB; 3 rows up to the boundary on FG2011, 2 rows on FGNew
 			Assert.Equal(("FG2011", 9L, "FGNew", 6L), (units[0].Filegroup.Name, units[0].RequiredSpace, units[1].Filegroup.Name, units[1].RequiredSpace));
@@ -123,7 +110,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		public void Job16_ExecuteOperationsInATransaction()
 		{
 			var customers = h.Table("Customers");
-			h.Server.PartitionTable(customers, CustomersScheme(h.FileGroup("FG2012")), (IColumn)customers.Columns[0], null, out var ops, out _);
+			h.Server.PartitionTable(customers, h.NewScheme("Customers", new[] { 3 }, h.FileGroup("FG2011"), h.FileGroup("FG2012")), (IColumn)customers.Columns[0], null, out var ops, out _);
 			var events = new List<string>();
 			h.Server.Operation += (sender, e) => events.Add(e.Operation.Type + ":" + e.Operation.Status);
 			Assert.True(h.Server.ExecuteScript(ops));
