@@ -47,7 +47,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		/// <summary>A script with the line ends the library writes in both forms made one.</summary>
-		public static string N(string s) => s.Replace("\r\n", "\n");
+		public static string SameLineEnds(string s) => s.Replace("\r\n", "\n");
 
 		public static T Item<T>(System.Collections.IEnumerable list, Func<T, bool> match) => list.Cast<T>().First(match);
 

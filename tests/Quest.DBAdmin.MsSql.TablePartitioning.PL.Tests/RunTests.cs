@@ -21,7 +21,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 
 			h.Server.MakeSlidingWindowScenario2(orders, null, orders.PartitionedColumn, orders.PartitionScheme, new DateTime(2014, 1, 1), 1,
 				SlidingWindowUnits.Month, true, "Orders_Archive", null, out var ops, out var script, out var jobScript, out var jobName);
-			script = Host.N(script);
+			script = Host.SameLineEnds(script);
 			Assert.Equal("qcm_mSlWSc_Sales.dbo.Orders_1", jobName);
 			Assert.Contains("CREATE TABLE [dbo].[Orders_Archive] ([OrderID] int, [OrderDate] datetime, [CustomerID] int, [Amount] decimal(10, 2))", script);
 			Assert.Contains("CREATE PARTITION FUNCTION [PF_Orders_Archive_datetime_1](datetime)\nAS RANGE LEFT\nFOR VALUES ('20131201 00:00:00.000')", script);
@@ -42,7 +42,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 			var orders = h.Table("Orders");
 			h.Server.MakeSlidingWindowScenario2(orders, h.Table("OrdersStaging"), orders.PartitionedColumn, orders.PartitionScheme, new DateTime(2014, 1, 1), 2,
 				SlidingWindowUnits.Week, false, null, null, out var ops, out var script, out var jobScript, out var jobName);
-			Assert.Contains("FOR VALUES ('20131218 00:00:00.000')", Host.N(script));
+			Assert.Contains("FOR VALUES ('20131218 00:00:00.000')", Host.SameLineEnds(script));
 			Assert.Contains("DROP INDEX", script);
 			Assert.Contains("@freq_type = 8, @freq_interval = 8, @active_start_date = 20140115, @active_start_time = 0, @freq_recurrence_factor=2", jobScript);
 		}
@@ -60,7 +60,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 			foreach (var name in new[] { "FG2011", "FG2012", "FG2013" }) scheme.FileGroups.Add(h.FileGroup(name));
 			h.Server.MakeSlidingWindowScenario2(shipments, null, key, scheme, new DateTime(2014, 1, 1), 1,
 				SlidingWindowUnits.Year, false, "Shipments_Archive", "yyyymmdd", out var ops, out var script, out var jobScript, out var jobName);
-			script = Host.N(script);
+			script = Host.SameLineEnds(script);
 			int function = script.IndexOf("CREATE PARTITION FUNCTION [PF_Ship](char (8))\nAS RANGE RIGHT\nFOR VALUES ('20120101', '20130101')");
 			int archive = script.IndexOf("CREATE PARTITION FUNCTION [PF_Shipments_Archive_char_1](char (8) COLLATE SQL_Latin1_General_CP1_CI_AS )\nAS RANGE LEFT\nFOR VALUES ('20130101')");
 			Assert.True(function >= 0 && archive > function, script);
