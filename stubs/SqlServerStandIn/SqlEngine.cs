@@ -41,7 +41,6 @@ sealed class SessionState
 	public string Database;
 	public string LoginDatabase;
 	public SqliteTransaction Transaction;
-	public Dictionary<string, object> Variables = new(StringComparer.OrdinalIgnoreCase);
 }
 
 sealed class SqlEngine
@@ -66,8 +65,6 @@ sealed class SqlEngine
 		cmd.ExecuteNonQuery();
 		tx.Commit();
 	}
-
-	public string DataFolder => m_dataFolder;
 
 	/// <summary>A SQLite connection with the sample's databases attached and the T-SQL built-ins registered.</summary>
 	public SqliteConnection Open(SessionState session)
@@ -163,7 +160,7 @@ sealed class SqlEngine
 			else if (word.Is("select") && IsAssignment(st, first))
 				Assign(session, st, variables);
 			else if (word.Is("select") || word.Is("with"))
-				results.Add(Query(session, SqlText.Join(SqlText.ToSqlite(st, UserDatabases(session))), st, variables));
+				results.Add(Query(session, st, variables));
 			else if (word.Is("exec") || word.Is("execute"))
 			{
 				var special = Procedure(session, st, variables);
@@ -238,14 +235,15 @@ sealed class SqlEngine
 			}
 			else if (t.Kind != TokenKind.Space) itemStart = false;
 		}
-		var rs = Query(session, SqlText.Join(SqlText.ToSqlite(tokens, UserDatabases(session))), tokens, variables);
+		var rs = Query(session, tokens, variables);
 		if (rs.Rows.Count == 0) return;
 		var last = rs.Rows[^1];
 		for (int i = 0; i < targets.Count; i++) variables[targets[i]] = last[i];
 	}
 
-	BatchResult Query(SessionState session, string sqlite, List<Token> original, Dictionary<string, object> variables)
+	BatchResult Query(SessionState session, List<Token> original, Dictionary<string, object> variables)
 	{
+		string sqlite = SqlText.Join(SqlText.ToSqlite(original, UserDatabases(session)));
 		using var cmd = new SqliteCommand(sqlite, session.Db, session.Transaction);
 		foreach (var v in variables) cmd.Parameters.AddWithValue(v.Key, ToSqlite(v.Value));
 		var items = SqlText.SelectItems(original);
