@@ -2045,31 +2045,27 @@ s.schema_id=t.schema_id order by s.name, t.name";
 			day = System.Convert.ToInt32(src.Substring(yearpos, 2));
 			
 			yearpos = mask.IndexOf("hh");
-			if(yearpos == -1)
+			if(yearpos != -1)
 			{
-				return DateTime.MinValue;
+				hour = System.Convert.ToInt32(src.Substring(yearpos, 2));
 			}
-			hour = System.Convert.ToInt32(src.Substring(yearpos, 2));
 			
 			yearpos = mask.IndexOf("mi");
-			if(yearpos == -1)
+			if(yearpos != -1)
 			{
-				return DateTime.MinValue;
+				minute = System.Convert.ToInt32(src.Substring(yearpos, 2));
 			}
-			minute = System.Convert.ToInt32(src.Substring(yearpos, 2));
 			
 			yearpos = mask.IndexOf("ss");
-			if(yearpos == -1)
+			if(yearpos != -1)
 			{
-				return DateTime.MinValue;
+				second = System.Convert.ToInt32(src.Substring(yearpos, 2));
 			}
-			second = System.Convert.ToInt32(src.Substring(yearpos, 2));
 			yearpos = mask.IndexOf("nnn");
-			if(yearpos == -1)
+			if(yearpos != -1)
 			{
-				return DateTime.MinValue;
+				milliseconds = System.Convert.ToInt32(src.Substring(yearpos, 3));
 			}
-			milliseconds = System.Convert.ToInt32(src.Substring(yearpos, 3));
 
 			DateTime res = new DateTime(year, month, day, hour, minute, second, milliseconds);
 			return res;
