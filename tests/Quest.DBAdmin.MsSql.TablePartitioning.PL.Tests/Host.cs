@@ -28,12 +28,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 
 		public ITable Table(string name) => Database.GetTable(name, "dbo");
 
-		public IFileGroup FileGroup(string name)
-		{
-			foreach (IFileGroup fg in Server.FileGroups)
-				if (fg.Name == name) return fg;
-			return null;
-		}
+		public IFileGroup FileGroup(string name) => Item<IFileGroup>(Server.FileGroups, fg => fg.Name == name);
 
 		/// <summary>A RANGE LEFT int function on the given boundaries and a scheme over the given filegroups.</summary>
 		public IPartitionScheme NewScheme(string name, int[] boundaries, params IFileGroup[] fileGroups)
