@@ -80,7 +80,7 @@ sealed class SqlEngine
 		db.CreateFunction("quotename", (string s, string q) => s == null ? null : q == "'" ? "'" + s.Replace("'", "''") + "'" : "[" + s.Replace("]", "]]") + "]");
 		db.CreateFunction("serverproperty", (string p) => string.Equals(p, "ProductVersion", StringComparison.OrdinalIgnoreCase) ? ProductVersion : Environment.MachineName);
 		db.CreateFunction("db_name", () => session?.Database);
-		db.CreateFunction("schema_name", (long id) => Scalar(db, session, "select name from sys.schemas where schema_id=$a", id, null) as string);
+		db.CreateFunction("schema_name", (long id) => Scalar(db, session, "select name from sys.schemas where schema_id=$a", id) as string);
 		db.CreateFunction("object_id", (string name) => ObjectId(db, session, name));
 		db.CreateFunction("columnproperty", (long id, string column, string property) =>
 			Scalar(db, session, "select is_computed from sys.columns where object_id=$a and name=$b", id, column));
@@ -88,13 +88,21 @@ sealed class SqlEngine
 		return db;
 	}
 
-	static object Scalar(SqliteConnection db, SessionState session, string sql, object a, object b)
+	static object Scalar(SqliteConnection db, SessionState session, string sql, params object[] values)
 	{
-		using var cmd = new SqliteCommand(sql, db, session?.Transaction);
-		cmd.Parameters.AddWithValue("$a", a ?? DBNull.Value);
-		if (sql.Contains("$b")) cmd.Parameters.AddWithValue("$b", b ?? DBNull.Value);
+		using var cmd = Command(db, session, sql, values);
 		object r = cmd.ExecuteScalar();
 		return r is DBNull ? null : r;
+	}
+
+	/// <summary>A command on the session's transaction with the values bound to $a, $b, ... in order.</summary>
+	static SqliteCommand Command(SqliteConnection db, SessionState session, string sql, object[] values)
+	{
+		var cmd = new SqliteCommand(sql, db, session?.Transaction);
+		string[] names = { "$a", "$b", "$c", "$d", "$e", "$f", "$g", "$h", "$i" };
+		for (int i = 0; i < values.Length; i++)
+			if (sql.Contains(names[i])) cmd.Parameters.AddWithValue(names[i], values[i] ?? DBNull.Value);
+		return cmd;
 	}
 
 	static object ObjectId(SqliteConnection db, SessionState session, string name)
@@ -107,7 +115,7 @@ sealed class SqlEngine
 
 	static long PartitionNumber(SqliteConnection db, SessionState session, string function, object value)
 	{
-		bool right = Convert.ToInt64(Scalar(db, session, "select boundary_value_on_right from sys.partition_functions where name=$a", function, null) ?? 0L) != 0;
+		bool right = Convert.ToInt64(Scalar(db, session, "select boundary_value_on_right from sys.partition_functions where name=$a", function) ?? 0L) != 0;
 		using var cmd = new SqliteCommand("select v.value from sys.partition_range_values v join sys.partition_functions f on f.function_id=v.function_id where f.name=$a order by v.boundary_id", db, session?.Transaction);
 		cmd.Parameters.AddWithValue("$a", function);
 		long number = 1;
@@ -161,14 +169,8 @@ sealed class SqlEngine
 				Assign(session, st, variables);
 			else if (word.Is("select") || word.Is("with"))
 				results.Add(Query(session, st, variables));
-			else if (word.Is("exec") || word.Is("execute"))
-			{
-				var special = Procedure(session, st, variables);
-				if (special != null) { results.Add(special); continue; }
-				Log(SqlText.Join(statements.Skip(s).SelectMany(x => x)));
-				results.Add(new BatchResult { Count = 0 });
-				break;
-			}
+			else if ((word.Is("exec") || word.Is("execute")) && Procedure(session, st, variables) is BatchResult special)
+				results.Add(special);
 			else if (word.Is("dbcc") && SqlText.Join(st).EndsWith("showfilestats", StringComparison.OrdinalIgnoreCase))
 				results.Add(ShowFileStats(session));
 			else if (word.Is("create") && st[SqlText.Next(st, first + 1)].Is("table"))
@@ -405,7 +407,7 @@ from sys.database_files f where f.type = 0 order by f.file_id";
 		string table = nameParts[^1], schema = nameParts.Count > 1 ? nameParts[^2] : "dbo";
 		if (ObjectId(session.Db, session, schema + "." + table) != null)
 			throw new SqlServerError(2714, $"There is already an object named '{table}' in the database.");
-		long schemaId = Convert.ToInt64(Scalar(session.Db, session, "select schema_id from sys.schemas where name=$a", schema, null)
+		long schemaId = Convert.ToInt64(Scalar(session.Db, session, "select schema_id from sys.schemas where name=$a", schema)
 			?? throw new SqlServerError(2760, $"The specified schema name \"{schema}\" either does not exist or you do not have permission to use it."));
 
 		// column definitions: the items of the top-level parentheses
@@ -421,7 +423,7 @@ from sys.database_files f where f.type = 0 order by f.file_id";
 		}
 		columns.RemoveAll(c => c.Count == 0 || c[0].Is("constraint") || c[0].Is("primary") || c[0].Is("unique") || c[0].Is("foreign") || c[0].Is("check"));
 
-		long objectId = Convert.ToInt64(Scalar(session.Db, session, "select max(object_id) + 1 from sys.objects", null, null));
+		long objectId = Convert.ToInt64(Scalar(session.Db, session, "select max(object_id) + 1 from sys.objects"));
 		Run(session, "insert into sys.objects(name, object_id, principal_id, schema_id, parent_object_id, type, type_desc) values($a, $b, null, $c, 0, 'U ', 'USER_TABLE')", table, objectId, schemaId);
 		Run(session, "insert into sys.indexes(object_id, name, index_id, type, type_desc, is_unique, data_space_id, ignore_dup_key, is_primary_key, fill_factor, is_padded, is_disabled) values($b, null, 0, 0, 'HEAP', 0, 1, 0, 0, 0, 0, 0)", null, objectId, null);
 		Run(session, "insert into sys.partitions(partition_id, object_id, index_id, partition_number, hobt_id, rows) values((select max(partition_id) + 1 from sys.partitions), $b, 0, 1, (select max(partition_id) + 1 from sys.partitions), 0)", null, objectId, null);
@@ -459,10 +461,7 @@ values($b, $a, $c, $d, $e, $f, $g, $h, $i, 1, 0)", column, objectId, c + 1, tr.G
 
 	static void Run(SessionState session, string sql, params object[] values)
 	{
-		using var cmd = new SqliteCommand(sql, session.Db, session.Transaction);
-		string[] names = { "$a", "$b", "$c", "$d", "$e", "$f", "$g", "$h", "$i" };
-		for (int i = 0; i < values.Length; i++)
-			if (sql.Contains(names[i])) cmd.Parameters.AddWithValue(names[i], values[i] ?? DBNull.Value);
+		using var cmd = Command(session.Db, session, sql, values);
 		cmd.ExecuteNonQuery();
 	}
 }

@@ -52,33 +52,12 @@ static class SqlText
 			}
 			else if (c == '\'' || ((c == 'N' || c == 'n') && i + 1 < sql.Length && sql[i + 1] == '\''))
 			{
-				i = c == '\'' ? i + 1 : i + 2;
-				while (i < sql.Length)
-				{
-					if (sql[i] == '\'')
-					{
-						if (i + 1 < sql.Length && sql[i + 1] == '\'') { i += 2; continue; }
-						break;
-					}
-					i++;
-				}
-				i = Math.Min(i + 1, sql.Length);
+				i = PastClosing(sql, c == '\'' ? i + 1 : i + 2, '\'');
 				tokens.Add(new Token(TokenKind.String, sql.Substring(start, i - start)));
 			}
 			else if (c == '[' || c == '"')
 			{
-				char close = c == '[' ? ']' : '"';
-				i++;
-				while (i < sql.Length)
-				{
-					if (sql[i] == close)
-					{
-						if (i + 1 < sql.Length && sql[i + 1] == close) { i += 2; continue; }
-						break;
-					}
-					i++;
-				}
-				i = Math.Min(i + 1, sql.Length);
+				i = PastClosing(sql, i + 1, c == '[' ? ']' : '"');
 				string text = sql.Substring(start, i - start);
 				if (c == '"') text = "[" + text.Substring(1, text.Length - 2).Replace("\"\"", "\"").Replace("]", "]]") + "]";
 				tokens.Add(new Token(TokenKind.Quoted, text));
@@ -108,6 +87,21 @@ static class SqlText
 			}
 		}
 		return tokens;
+	}
+
+	/// <summary>The index just past the quote that closes a literal or name begun before <paramref name="i"/>; a doubled quote stays inside.</summary>
+	static int PastClosing(string sql, int i, char close)
+	{
+		while (i < sql.Length)
+		{
+			if (sql[i] == close)
+			{
+				if (i + 1 < sql.Length && sql[i + 1] == close) { i += 2; continue; }
+				break;
+			}
+			i++;
+		}
+		return Math.Min(i + 1, sql.Length);
 	}
 
 	public static string Join(IEnumerable<Token> tokens)
@@ -262,18 +256,17 @@ static class SqlText
 		if (i < 0 || !(item[i].Is("cast") || item[i].Is("convert"))) return null;
 		int open = Next(item, i + 1);
 		if (open < 0 || item[open].Text != "(") return null;
+		if (item[i].Is("convert"))
+		{
+			int from = Next(item, open + 1);
+			return from >= 0 ? item[from].Name : null;
+		}
 		int depth = 0, asAt = -1, close = -1;
 		for (int j = open; j < item.Count; j++)
 		{
 			if (item[j].Text == "(") depth++;
 			if (item[j].Text == ")") { depth--; if (depth == 0) { close = j; break; } }
 			if (depth == 1 && item[j].Is("as")) asAt = j;
-			if (depth == 1 && item[j].Text == "," && item[i].Is("convert") && asAt < 0) { asAt = j; break; }
-		}
-		if (item[i].Is("convert"))
-		{
-			int from = Next(item, open + 1);
-			return from >= 0 ? item[from].Name : null;
 		}
 		if (asAt < 0 || close < 0) return null;
 		return Join(item.GetRange(asAt + 1, close - asAt - 1));

@@ -148,12 +148,13 @@ sealed class TdsSession
 		m_packetSize = requested >= 512 && requested <= 32767 ? requested : 4096;
 		w.EnvChange(4, m_packetSize.ToString(), "4096");
 		// LOGINACK: SQL_TSQL, TDS 7.4, program name and version 16.0.1000
-		var ack = new MemoryStream();
-		ack.WriteByte(0x01);
-		ack.Write(new byte[] { 0x74, 0x00, 0x00, 0x04 });
-		WriteBVarchar(ack, "Microsoft SQL Server");
-		ack.Write(new byte[] { 16, 0, 0x03, 0xE8 });
-		w.Byte(0xAD); w.UShort((ushort)ack.Length); w.Bytes(ack.ToArray());
+		var ack = new TokenWriter();
+		ack.Byte(0x01);
+		ack.Bytes(new byte[] { 0x74, 0x00, 0x00, 0x04 });
+		ack.BVarchar("Microsoft SQL Server");
+		ack.Bytes(new byte[] { 16, 0, 0x03, 0xE8 });
+		var loginAck = ack.ToArray();
+		w.Byte(0xAD); w.UShort((ushort)loginAck.Length); w.Bytes(loginAck);
 		w.Bytes(Done(0xFD, 0, 0));
 		Send(w.ToArray());
 	}
@@ -259,12 +260,6 @@ sealed class TdsSession
 		return w.ToArray();
 	}
 
-	static void WriteBVarchar(Stream s, string value)
-	{
-		s.WriteByte((byte)value.Length);
-		s.Write(Encoding.Unicode.GetBytes(value));
-	}
-
 	/// <summary>Writes the tokens of a reply.</summary>
 	sealed class TokenWriter
 	{
@@ -276,7 +271,7 @@ sealed class TdsSession
 		public void UShort(ushort v) => m_buffer.Write(BitConverter.GetBytes(v));
 		public void Int(int v) => m_buffer.Write(BitConverter.GetBytes(v));
 		public void Long(long v) => m_buffer.Write(BitConverter.GetBytes(v));
-		void BVarchar(string s) { Byte((byte)s.Length); Bytes(Encoding.Unicode.GetBytes(s)); }
+		public void BVarchar(string s) { Byte((byte)s.Length); Bytes(Encoding.Unicode.GetBytes(s)); }
 
 		public void EnvChange(byte type, string newValue, string oldValue)
 		{
