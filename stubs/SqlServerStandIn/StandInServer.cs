@@ -47,6 +47,7 @@ public sealed class StandInServer : IDisposable
 		}
 		catch (SocketException) { }
 		catch (ObjectDisposedException) { }
+		catch (InvalidOperationException) { }   // stopped before the next accept
 	}
 
 	public void Dispose()
