@@ -225,6 +225,9 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning
 		FreqTypes FreqType { get; set; }
 		int FreqInterval { get; set; }
 		int FreqRecurrenceFactor { get; set; }
+		/// <summary>SQL Server Agent's @freq_subday_type: 0 none, 2 seconds, 4 minutes, 8 hours.</summary>
+		int FreqSubdayType { get; set; }
+		int FreqSubdayInterval { get; set; }
 		DateTime RunDate { get; set; }
 		DateTime RunTime { get; set; }
 		string MailOperator { get; set; }

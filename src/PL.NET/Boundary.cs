@@ -72,11 +72,11 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL
 		#region Comparation operators overloading
 		public static bool operator > (Boundary b1, Boundary b2)
 		{
-			return compare(b1.Value, b2.Value) == 1;
+			return compare(b1.Value, b2.Value) > 0;
 		}
 		public static bool operator < (Boundary b1, Boundary b2)
 		{
-			return compare(b1.Value, b2.Value) == -1;
+			return compare(b1.Value, b2.Value) < 0;
 		}
 
 		private static int compare(object value1, object value2)

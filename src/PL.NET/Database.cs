@@ -358,7 +358,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL
 				{
 					string selectViewsSQL = "select v.object_id, v.name, s.name as schema_name \r\nfrom sys.views v, sys.schemas s\r\nwhere v.schema_id=s.schema_id\r\norder by s.name, v.name";
 					m_partitionedViews = new PartitionedViewCollection(m_connection);
-					m_views	= ViewCollection.FillFromQuery(m_connection, selectViewsSQL, m_partitionedViews);
+					m_partitionedViews = ViewCollection.FillFromQuery(m_connection, selectViewsSQL, m_partitionedViews);
 				}
 				return m_partitionedViews;
 			}
@@ -537,7 +537,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL
 					{
 						if(string.Compare(disk, row["name"].ToString(), true) == 0)
 						{
-							availableDiskSpace += Convert.ToInt64(row["low free"])/1024;
+							availableDiskSpace += ((Convert.ToInt64(row["high free"]) << 32) + (Convert.ToInt64(row["low free"]) & 0xFFFFFFFF))/1024;
 						}
 					}
 				}

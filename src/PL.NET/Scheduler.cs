@@ -20,6 +20,8 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL
 		private FreqTypes	m_freqType;
 		private int			m_freqInterval;
 		private	int			m_freqRecurrenceFactor;
+		private int			m_freqSubdayType;
+		private int			m_freqSubdayInterval;
 
 
 		public Scheduler()
@@ -63,6 +65,30 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL
 			set
 			{
 				m_freqRecurrenceFactor = value;
+			}
+		}
+
+		public int FreqSubdayType
+		{
+			get
+			{
+				return m_freqSubdayType;
+			}
+			set
+			{
+				m_freqSubdayType = value;
+			}
+		}
+
+		public int FreqSubdayInterval
+		{
+			get
+			{
+				return m_freqSubdayInterval;
+			}
+			set
+			{
+				m_freqSubdayInterval = value;
 			}
 		}
 

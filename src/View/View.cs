@@ -298,6 +298,7 @@ group by sd.referenced_major_id", s_objectIDParamName);
         {
             base.Refresh();
             m_script = null;
+            m_tables = null;
         }
 
 

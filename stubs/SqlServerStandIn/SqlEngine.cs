@@ -365,7 +365,7 @@ sealed class SqlEngine
 			{
 				// the disk of the sample's files, named as Path.GetPathRoot names their paths
 				var d = new DriveInfo(Path.GetPathRoot(m_dataFolder));
-				var rows = new[] { new object[] { d.Name, Math.Min(d.AvailableFreeSpace, int.MaxValue), d.AvailableFreeSpace >> 32, 2L } };
+				var rows = new[] { new object[] { d.Name, (long)unchecked((int)d.AvailableFreeSpace), d.AvailableFreeSpace >> 32, 2L } };
 				return Table(new[] { new ResultColumn("name", "nvarchar"), new ResultColumn("low free", "int"), new ResultColumn("high free", "int"), new ResultColumn("media type", "int") }, rows);
 			}
 			case "xp_dirtree":

@@ -30,6 +30,9 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 			Assert.DoesNotContain("sysname", Names(h.Server.SystemTypes).Split(','));
 			h.Server.Refresh();
 			Assert.Equal(5, h.Server.Databases.Count);
+			// a connection handed in closed opens on the database of its connection string
+			var closed = new Server(new System.Data.SqlClient.SqlConnection(h.Sql.ConnectionString()), () => new System.Data.SqlClient.SqlConnection(h.Sql.ConnectionString()));
+			Assert.Equal(("16.0.1000.6", "Sales"), (closed.Version, closed.SelectedDatabase.Name));
 		}
 
 		[Fact]
@@ -43,6 +46,14 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 				var column = new Column((Connection)h.Server.Connection, "c", "", TypeId(type), TypeId(type), 16, 0, 0, false, false);
 				Assert.False(h.Server.IsAllowedColumn(column), type);
 			}
+			// max types, as the column queries give them (the type's max length) and as stored (-1)
+			foreach (var (type, length) in new[] { ("nvarchar", 8000), ("varbinary", -1) })
+			{
+				var column = new Column((Connection)h.Server.Connection, "c", "", TypeId(type), TypeId(type), length, 0, 0, false, false);
+				Assert.Equal((type + "(max)", false), (column.TypeDisplayName, column.IsValidForIndex));
+			}
+			var name = (Column)h.Table("Events").Columns[1];
+			Assert.Equal(("nvarchar(50)", true), (name.TypeDisplayName, name.IsValidForIndex));
 		}
 
 		int TypeId(string name) => Host.Item<IDataType>(h.Server.SystemTypes, t => t.Name == name).SystemTypeID;
@@ -70,6 +81,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 			Assert.Equal("Customers,Events,Orders,Orders2011,Orders2012,OrdersStaging,Shipments", Names(db.Tables));
 			Assert.Equal("vOrders", Names(db.Views));
 			Assert.IsAssignableFrom<IPartitionedView>(db.PartitionedViews[0]);
+			Assert.IsNotAssignableFrom<IPartitionedView>(db.Views[0]);
 			Assert.Equal("Events,Orders", Names(db.GetPartitionedTables()));
 			Assert.Equal("Customers,Orders2011,Orders2012,OrdersStaging,Shipments", Names(db.GetUnpartitionedTables()));
 			Assert.Equal("Orders", db.GetPartitionedTable("Orders").Name);
@@ -135,6 +147,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 			Assert.Equal("Orders", index.Parent.Name);
 			Assert.Equal("CustomerID", Names(index.Columns));
 			Assert.Equal("Amount,OrderDate", Names(index.IncludedColumns));
+			Assert.Equal("Orders,PK_Orders", Names(index.AlignedObjects));
 			Assert.Equal("PS_Orders", index.Dataspace.Name);
 			Assert.Equal("PS_Orders", index.PartitionScheme.Name);
 			Assert.Equal(3, index.Partitions.Count);

@@ -29,6 +29,8 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 			var byName = h.Server.CreatePartitionFunction("PF_Name", PartitionFunctionTypes.Left, "nvarchar", "Latin1_General_CI_AS", 50, 0, 0, 231);
 			byName.Boundaries.AddBoundaryValue("M'x");
 			Assert.StartsWith("CREATE PARTITION FUNCTION [PF_Name](nvarchar (50) COLLATE Latin1_General_CI_AS )\nAS RANGE LEFT\nFOR VALUES ('M''x')", Host.SameLineEnds(byName.Script));
+			Assert.Contains("](nvarchar (50) COLLATE", ((PartitionFunction)byName).CreateIdentical("Name", "nvarchar", new ArrayList()).Script);
+			Assert.Contains("](nvarchar (50) COLLATE", ((IPartitionFunction)((PartitionFunction)byName).Clone()).Script);
 			var byAmount = h.Server.CreatePartitionFunction("PF_Amount", PartitionFunctionTypes.Left, "decimal", null, 9, 10, 2, 106);
 			byAmount.Boundaries.AddBoundaryValue(100.5m);
 			Assert.StartsWith("CREATE PARTITION FUNCTION [PF_Amount](decimal (10,2))\nAS RANGE LEFT\nFOR VALUES (100.5)", Host.SameLineEnds(byAmount.Script));
@@ -247,6 +249,15 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 				"CREATE PARTITION SCHEME [PS_vOrders_int_1]\nAS PARTITION [PF_vOrders_int_1] \nTO ([FG2011], [FG2012])\nGO\n\n" +
 				"CREATE TABLE [dbo].[vOrders]([OrderID] int, [OrderDate] datetime, [CustomerID] int, [Amount] decimal(10, 2))\nON [PS_vOrders_int_1]([OrderID])\nGO\n\n",
 				Host.SameLineEnds(h.Server.Script));
+
+			// the view is altered to read Orders2011 alone
+			using (var sys = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(h.Sql.DataFolder, "sys.db")))
+			{
+				sys.Open();
+				new Microsoft.Data.Sqlite.SqliteCommand("delete from sql_dependencies where referenced_major_id = 1007", sys).ExecuteNonQuery();
+			}
+			view.Refresh();
+			Assert.Equal("CREATE VIEW [dbo].[vOrders] AS\n    SELECT * FROM [dbo].[Orders2011]\n", Host.SameLineEnds(view.Script));
 		}
 	}
 }

@@ -66,7 +66,20 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 			Assert.True(function >= 0 && archive > function, script);
 			Assert.Contains("CREATE PARTITION SCHEME [PS_Ship]", script);
 			Assert.Contains("@DateMask=''yyyymmdd''", jobScript);
+			Assert.Contains("@freq_type = 16, @freq_interval = 1, @active_start_date = 20150101, @active_start_time = 0, @freq_recurrence_factor=12, @freq_subday_type = 0", jobScript);
 			Assert.Equal("qcm_mSlWSc_Sales.dbo.Shipments", jobName);
+
+			// an nvarchar key and a window of hours
+			var events = h.Table("Events");
+			var byHour = h.Server.CreatePartitionFunction("PF_Hour", PartitionFunctionTypes.Right, "nvarchar", "Latin1_General_CI_AS", 50, 0, 0, 231);
+			byHour.Boundaries.AddBoundaryValue("2013123122");
+			var hours = h.Server.CreatePartitionScheme(byHour);
+			hours.Name = "PS_Hour";
+			foreach (var name in new[] { "FG2011", "FG2012" }) hours.FileGroups.Add(h.FileGroup(name));
+			h.Server.MakeSlidingWindowScenario2(events, null, (IColumn)events.Columns[1], hours, new DateTime(2014, 1, 1), 6,
+				SlidingWindowUnits.Hour, false, "Events_Archive", "yyyymmddhh", out ops, out script, out jobScript, out jobName);
+			Assert.Contains("[PF_Events_Archive_nvarchar_1](nvarchar (50) COLLATE SQL_Latin1_General_CP1_CI_AS )", script);
+			Assert.Contains("@freq_type = 4, @freq_interval = 1, @active_start_date = 20140101, @active_start_time = 60000, @freq_recurrence_factor=0, @freq_subday_type = 8, @freq_subday_interval = 6", jobScript);
 
 			var ex = Assert.Throws<ApplicationException>(() => h.Server.MakeSlidingWindowScenario2(shipments, null, key, scheme, "2014-01-01", 1,
 				SlidingWindowUnits.Year, false, "Shipments_Archive", "yyyymmdd", out ops, out script, out jobScript, out jobName));
@@ -89,7 +102,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 			Assert.Equal(26 * 64 + 1024 * 8, units[0].AvailableSpace);
 			// FGNew: its file's size, and the free space of the disk it grows on
 			var disk = new DriveInfo(Path.GetPathRoot(h.Sql.DataFolder));
-			long expected = 1024 + Math.Min(disk.AvailableFreeSpace, int.MaxValue) / 1024;
+			long expected = 1024 + disk.AvailableFreeSpace / 1024;
 			Assert.InRange(units[1].AvailableSpace, expected - 10240, expected + 10240);
 			Assert.Equal(Path.GetPathRoot(h.Sql.DataFolder), units[1].DisksForGrowth[0]);
 			h.Database.CancelEstimation();

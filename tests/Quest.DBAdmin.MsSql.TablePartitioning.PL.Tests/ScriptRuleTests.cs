@@ -33,6 +33,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 			Assert.Equal(string.Empty, server.Date2CustomString(when, "dd/yyyy"));
 			Assert.Equal(when, server.CustomString2Date("2014.03.09 07:05:04.321", "yyyy.mm.dd hh:mi:ss.nnn"));
 			Assert.Equal(when.Date, server.CustomString2Date("20140309", "yyyymmdd"));
+			Assert.Equal(when, server.CustomString2Date("14-03-09 07:05:04.321", "yy-mm-dd hh:mi:ss.nnn"));
 			Assert.Equal(DateTime.MinValue, server.CustomString2Date("2014-09", "yyyy-dd"));
 		}
 

@@ -696,7 +696,7 @@ begin
 		set @i = patindex('%yy%', @Mask)		
 		if @i=0
 			return null
-		set @Res = replace(@Res, 'yy', substring(@SrcDate, @i, 2))
+		set @Res = replace(@Res, 'yyyy', datename(year, convert(datetime, substring(@SrcDate, @i, 2) + '0101', 12)))
 		end
 	else
 		set @Res = replace(@Res, 'yyyy', substring(@SrcDate, @i, 4))

@@ -96,7 +96,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL
 
                                 if (objIdx == null ||
                                     !objIdx.Name.Equals(idx.Name) ||
-                                    !objIdx.Name.Equals(objIdx.Parent.Name))
+                                    !objIdx.Parent.Name.Equals(idx.Parent.Name))
                                     ret.Add(obj);
                             }
                         }

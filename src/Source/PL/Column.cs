@@ -145,7 +145,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL
                     if (((this.Systemtype.Name == "varchar") ||
                         (this.Systemtype.Name == "nvarchar") ||
                         (this.Systemtype.Name == "varbinary"))
-                        && ((this.m_length == 0)))
+                        && ((this.m_length <= 0) || (this.m_length == this.Systemtype.MaxLength)))
                         return false;
                 return result;
             }
@@ -178,6 +178,8 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL
                     case "varchar":
                     case "varbinary":
                     case "sql_variant":
+                        if (this.Length == -1 || (this.Datatype.Name.EndsWith("varchar") || this.Datatype.Name == "varbinary") && this.Length == this.Systemtype.MaxLength)
+                            return this.Datatype.Name + "(max)";
                         return this.Datatype.Name + "(" + this.Length + ")";
                     case "decimal":
                     case "numeric":
@@ -219,7 +221,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL
                     int scale = Convert.ToInt32(reader["scale"]);
                     string collation = reader["collation_name"].ToString();
 
-                    result = new Column(connection, (string)name, collation, (int)user_type_id, (byte)system_type_id, (short)length, precision, scale, (bool)primaryKey, (bool)isDesc);
+                    result = new Column(connection, (string)name, collation, (int)user_type_id, (byte)system_type_id, ((string)system_type_name == "nchar" || (string)system_type_name == "nvarchar") && (short)length > 0 ? (short)length / 2 : (short)length, precision, scale, (bool)primaryKey, (bool)isDesc);
                 }
 
             }

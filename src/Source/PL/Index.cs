@@ -450,7 +450,7 @@ select (@reservedpages* 8192 / 1024.) as reserved";
                 {
                     view = Parent as IView;
                 }
-                SqlCommand cmd = new SqlCommand(getIndexSizeQuery, m_connection.ConnectionObject);
+                SqlCommand cmd = new SqlCommand(getIndexSizeQuery, m_connection.ConnectionObject, m_connection.CurrentTransaction != null ? m_connection.CurrentTransaction.TransactionObject : null);
                 cmd.Parameters.AddWithValue("@TableName", table != null ? table.FullName : view.FullName);
                 cmd.Parameters.AddWithValue("@IndexName", Name);
                 reader = cmd.ExecuteReader();

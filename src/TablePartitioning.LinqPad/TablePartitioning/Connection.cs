@@ -41,6 +41,9 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL
 			{
 				m_conn.Open();
 				m_nConnectionCount = 0;
+				// a connection handed in closed keeps the database it opens on
+				if (m_database == string.Empty)
+					m_database = m_conn.Database;
 				m_conn.ChangeDatabase(m_database);
 			}
 			// check whether the database name is changed. if so, then switch the database back

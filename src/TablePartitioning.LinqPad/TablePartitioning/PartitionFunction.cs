@@ -545,7 +545,7 @@ FOR VALUES ({5})",
         {
             string name = PartitionFunctionCollection.GenerateName(m_connection, origObjectName, datatypeName, prohibitedNames);
             PartitionFunction newPartitionFunction = new PartitionFunction(m_connection, -1, name, Type,
-                BoundaryType, BoundaryCollation, BoundaryLength, BoundaryPrecision, BoundaryScale, BoundarySystemTypeID);
+                BoundaryType, BoundaryCollation, SystemTypeIsTwoBytes(m_boundary_system_type_id) ? BoundaryLength / 2 : BoundaryLength, BoundaryPrecision, BoundaryScale, BoundarySystemTypeID);
             foreach (IBoundary boundary in Boundaries)
             {
                 newPartitionFunction.Boundaries.Add(boundary);
@@ -575,7 +575,7 @@ FOR VALUES ({5})",
 		public object Clone()
         {
             PartitionFunction _p = new PartitionFunction(m_connection, m_function_id, m_name, m_type,
-                m_boundary_type, m_boundary_collation, m_boundary_length, m_boundary_precision, m_boundary_scale, m_boundary_system_type_id);
+                m_boundary_type, m_boundary_collation, IsNew && SystemTypeIsTwoBytes(m_boundary_system_type_id) ? m_boundary_length / 2 : m_boundary_length, m_boundary_precision, m_boundary_scale, m_boundary_system_type_id);
 
             return _p;
         }

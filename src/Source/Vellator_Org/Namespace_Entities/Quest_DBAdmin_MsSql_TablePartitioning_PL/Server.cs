@@ -297,7 +297,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL
 				System.Environment.NewLine;
 
 			jobQuery += 
-				string.Format("msdb.dbo.sp_add_schedule @schedule_name = N'{0}', @enabled=1, @freq_type = {1}, @freq_interval = {2}, @active_start_date = {3}, @active_start_time = {4}, @freq_recurrence_factor={5}, @schedule_id=@sch_id output", Common.EscapeString(scheduleName), (int)scheduler.FreqType, scheduler.FreqInterval, scheduleStartDate, scheduleStartTime, scheduler.FreqRecurrenceFactor);
+				string.Format("msdb.dbo.sp_add_schedule @schedule_name = N'{0}', @enabled=1, @freq_type = {1}, @freq_interval = {2}, @active_start_date = {3}, @active_start_time = {4}, @freq_recurrence_factor={5}, @freq_subday_type = {6}, @freq_subday_interval = {7}, @schedule_id=@sch_id output", Common.EscapeString(scheduleName), (int)scheduler.FreqType, scheduler.FreqInterval, scheduleStartDate, scheduleStartTime, scheduler.FreqRecurrenceFactor, scheduler.FreqSubdayType, scheduler.FreqSubdayInterval);
 			jobQuery +=	System.Environment.NewLine;
 			jobQuery += "IF (@@ERROR <> 0 OR @ReturnCode <> 0)" + System.Environment.NewLine +
 				"    GOTO QuitWithRollback" + System.Environment.NewLine;
@@ -1776,10 +1776,6 @@ s.schema_id=t.schema_id order by s.name, t.name";
 
 				int len = partitionKey.Length;
 				string coll = partitionKey.Collation;
-				if(partitionKey.Datatype.Name == "ntext" || partitionKey.Datatype.Name == "nchar" || partitionKey.Datatype.Name == "nvarchar")
-				{
-					len = len*2;
-				}
 					if(!archTable.IsPartitioned) 
 					{
 						string funcName = PartitionFunctionCollection.GenerateName(
@@ -1883,6 +1879,19 @@ s.schema_id=t.schema_id order by s.name, t.name";
 					sh.FreqType = FreqTypes.RecursivePerMonth;
 					sh.FreqInterval = startTimeAndDate.Day;
 					sh.FreqRecurrenceFactor = numWindows;
+					break;
+				case SlidingWindowUnits.Year:
+					sh.FreqType = FreqTypes.RecursivePerMonth;
+					sh.FreqInterval = startTimeAndDate.Day;
+					sh.FreqRecurrenceFactor = 12 * numWindows;
+					break;
+				case SlidingWindowUnits.Hour:
+				case SlidingWindowUnits.Minute:
+				case SlidingWindowUnits.Second:
+					sh.FreqType = FreqTypes.Recursive;
+					sh.FreqInterval = 1;
+					sh.FreqSubdayType = unit == SlidingWindowUnits.Hour ? 8 : unit == SlidingWindowUnits.Minute ? 4 : 2;
+					sh.FreqSubdayInterval = numWindows;
 					break;
 				case SlidingWindowUnits.Week:
 					sh.FreqType = FreqTypes.RecursivePerWeek;
@@ -2025,7 +2034,7 @@ s.schema_id=t.schema_id order by s.name, t.name";
 				{
 					return DateTime.MinValue;
 				}
-				year = System.Convert.ToInt32(src.Substring(yearpos, 2));
+				year = System.Globalization.CultureInfo.InvariantCulture.Calendar.ToFourDigitYear(System.Convert.ToInt32(src.Substring(yearpos, 2)));
 			}
 			else
 			{
