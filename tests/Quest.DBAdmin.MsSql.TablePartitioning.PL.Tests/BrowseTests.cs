@@ -52,6 +52,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 				var column = new Column((Connection)h.Server.Connection, "c", "", TypeId(type), TypeId(type), length, 0, 0, false, false);
 				Assert.Equal((type + "(max)", false), (column.TypeDisplayName, column.IsValidForIndex));
 			}
+			Assert.Equal("sql_variant", new Column((Connection)h.Server.Connection, "c", "", TypeId("sql_variant"), TypeId("sql_variant"), 8016, 0, 0, false, false).TypeDisplayName);
 			var name = (Column)h.Table("Events").Columns[1];
 			Assert.Equal(("nvarchar(50)", true), (name.TypeDisplayName, name.IsValidForIndex));
 		}

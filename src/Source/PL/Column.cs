@@ -180,6 +180,8 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL
                     case "sql_variant":
                         if (this.Length == -1 || (this.Datatype.Name.EndsWith("varchar") || this.Datatype.Name == "varbinary") && this.Length == this.Systemtype.MaxLength)
                             return this.Datatype.Name + "(max)";
+                        if (this.Datatype.Name == "sql_variant")
+                            return this.Datatype.Name;
                         return this.Datatype.Name + "(" + this.Length + ")";
                     case "decimal":
                     case "numeric":
