@@ -142,12 +142,22 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL
                     (this.Systemtype.Name == "xml"))
                     return false;
                 else
-                    if (((this.Systemtype.Name == "varchar") ||
-                        (this.Systemtype.Name == "nvarchar") ||
-                        (this.Systemtype.Name == "varbinary"))
-                        && ((this.m_length <= 0) || (this.m_length == this.Systemtype.MaxLength)))
+                    if (this.IsMaxLength)
                         return false;
                 return result;
+            }
+        }
+
+        // varchar, nvarchar or varbinary of max length: 0 or less (-1 as stored), or the type's own
+        // max length, as the column queries give it
+        private bool IsMaxLength
+        {
+            get
+            {
+                return ((this.Systemtype.Name == "varchar") ||
+                    (this.Systemtype.Name == "nvarchar") ||
+                    (this.Systemtype.Name == "varbinary"))
+                    && ((this.m_length <= 0) || (this.m_length == this.Systemtype.MaxLength));
             }
         }
 
@@ -178,7 +188,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL
                     case "varchar":
                     case "varbinary":
                     case "sql_variant":
-                        if (this.Length == -1 || (this.Datatype.Name.EndsWith("varchar") || this.Datatype.Name == "varbinary") && this.Length == this.Systemtype.MaxLength)
+                        if (this.IsMaxLength)
                             return this.Datatype.Name + "(max)";
                         if (this.Datatype.Name == "sql_variant")
                             return this.Datatype.Name;

@@ -350,6 +350,17 @@ WHERE
             return systemTypeID == 99 || m_boundary_system_type_id == 239 || m_boundary_system_type_id == 231;
         }
 
+        /// <summary>
+        /// Boundary length in characters, as a new function is given it.
+        /// </summary>
+        private int BoundaryLengthInChars
+        {
+            get
+            {
+                return SystemTypeIsTwoBytes(m_boundary_system_type_id) ? m_boundary_length / 2 : m_boundary_length;
+            }
+        }
+
 		/// <summary>
 		/// Schemes based on the function.
 		/// </summary>
@@ -498,11 +509,7 @@ WHERE
 			}
 
 			// recalculate length in number of chars
-			int boundaryLength = m_boundary_length;
-			if (SystemTypeIsTwoBytes(m_boundary_system_type_id))
-			{
-				boundaryLength /= 2;
-			}
+			int boundaryLength = BoundaryLengthInChars;
 
 			string strCollation = string.Empty;
 			if (!String.IsNullOrEmpty(m_boundary_collation))
@@ -545,7 +552,7 @@ FOR VALUES ({5})",
         {
             string name = PartitionFunctionCollection.GenerateName(m_connection, origObjectName, datatypeName, prohibitedNames);
             PartitionFunction newPartitionFunction = new PartitionFunction(m_connection, -1, name, Type,
-                BoundaryType, BoundaryCollation, SystemTypeIsTwoBytes(m_boundary_system_type_id) ? BoundaryLength / 2 : BoundaryLength, BoundaryPrecision, BoundaryScale, BoundarySystemTypeID);
+                BoundaryType, BoundaryCollation, BoundaryLengthInChars, BoundaryPrecision, BoundaryScale, BoundarySystemTypeID);
             foreach (IBoundary boundary in Boundaries)
             {
                 newPartitionFunction.Boundaries.Add(boundary);
@@ -575,7 +582,7 @@ FOR VALUES ({5})",
 		public object Clone()
         {
             PartitionFunction _p = new PartitionFunction(m_connection, m_function_id, m_name, m_type,
-                m_boundary_type, m_boundary_collation, IsNew && SystemTypeIsTwoBytes(m_boundary_system_type_id) ? m_boundary_length / 2 : m_boundary_length, m_boundary_precision, m_boundary_scale, m_boundary_system_type_id);
+                m_boundary_type, m_boundary_collation, IsNew ? BoundaryLengthInChars : m_boundary_length, m_boundary_precision, m_boundary_scale, m_boundary_system_type_id);
 
             return _p;
         }
