@@ -43,21 +43,22 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 			Assert.True(h.Server.IsAllowedColumn((IColumn)orders.Columns[1]));
 			foreach (var type in new[] { "text", "ntext", "image", "xml", "timestamp" })
 			{
-				var column = new Column((Connection)h.Server.Connection, "c", "", TypeId(type), TypeId(type), 16, 0, 0, false, false);
-				Assert.False(h.Server.IsAllowedColumn(column), type);
+				Assert.False(h.Server.IsAllowedColumn(ColumnOf(type, 16)), type);
 			}
 			// max types, as the column queries give them (the type's max length) and as stored (-1)
 			foreach (var (type, length) in new[] { ("nvarchar", 8000), ("varbinary", -1) })
 			{
-				var column = new Column((Connection)h.Server.Connection, "c", "", TypeId(type), TypeId(type), length, 0, 0, false, false);
+				var column = ColumnOf(type, length);
 				Assert.Equal((type + "(max)", false), (column.TypeDisplayName, column.IsValidForIndex));
 			}
-			Assert.Equal("sql_variant", new Column((Connection)h.Server.Connection, "c", "", TypeId("sql_variant"), TypeId("sql_variant"), 8016, 0, 0, false, false).TypeDisplayName);
+			Assert.Equal("sql_variant", ColumnOf("sql_variant", 8016).TypeDisplayName);
 			var name = (Column)h.Table("Events").Columns[1];
 			Assert.Equal(("nvarchar(50)", true), (name.TypeDisplayName, name.IsValidForIndex));
 		}
 
 		int TypeId(string name) => Host.Item<IDataType>(h.Server.SystemTypes, t => t.Name == name).SystemTypeID;
+
+		Column ColumnOf(string type, int length) => new Column((Connection)h.Server.Connection, "c", "", TypeId(type), TypeId(type), length, 0, 0, false, false);
 
 		[Fact]
 		public void Job2_BrowseServerResources()
