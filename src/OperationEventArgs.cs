@@ -22,7 +22,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL
 
         public IOperation Operation
         {
-            get { return m_operation as IOperation; }
+            get { return m_operation; }
         }
 
         public Exception Exc

@@ -145,7 +145,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL
 				string jobDescr = Utils.GetStringFromResources("SplitMergeJobDescr");
 				jobDescr = jobDescr + " (" + Utils.GetStringFromResources("PartitionScheme") + scheme.Name + ")";
 
-				strOut = this.modifyOperations(scheduler, Operations, jobName, jobDescr, strOut.ToString(), setQuotedIdentifier);
+				strOut = this.modifyOperations(scheduler, Operations, jobName, jobDescr, strOut, setQuotedIdentifier);
 			}
 			return strOut;
 		}
@@ -683,7 +683,7 @@ SELECT
 		{
 			foreach(Database db in Databases)
 			{
-				if(db.Name == databaseName)return db as IDatabase;
+				if(db.Name == databaseName)return db;
 			}
 			return null;
 		}
@@ -968,7 +968,7 @@ SELECT
 					ps = (PartitionScheme)sch;
 					if(useSeparateAlignment) 
 					{
-						PartitionFunction fNew = ( ((object)ps.Function) as PartitionFunction).CreateIdentical(index.Name, partitionedColumn.Datatype.Name, arrList);
+						PartitionFunction fNew = (ps.Function as PartitionFunction).CreateIdentical(index.Name, partitionedColumn.Datatype.Name, arrList);
 						t_res = fNew.GetScriptInt(operations);
 						strOut += t_res;
 						PartitionScheme psNew = ps.CreateIdentical(index.Name, fNew, arrList2);
@@ -1034,7 +1034,7 @@ SELECT
 					setQuotedIdentifier = true;
 				}
 
-				resScript = this.modifyOperations(scheduler, operations, jobName, jobDescr, strOut.ToString(), setQuotedIdentifier);
+				resScript = this.modifyOperations(scheduler, operations, jobName, jobDescr, strOut, setQuotedIdentifier);
 			}
 		}
 
@@ -1129,7 +1129,7 @@ SELECT
 					ps = (PartitionScheme)sch;
 					if(useSeparateAlignment) 
 					{
-						PartitionFunction fNew = ((((object)ps.Function) as PartitionFunction)).CreateIdentical((ind.Name), partitionKey.Datatype.Name, arrList);
+						PartitionFunction fNew = (ps.Function as PartitionFunction).CreateIdentical(ind.Name, partitionKey.Datatype.Name, arrList);
 
 						res = fNew.GetScriptInt(operations);
 						strOut += res;
@@ -1173,7 +1173,7 @@ SELECT
 				string jobDescr = Utils.GetStringFromResources("PartitionTableJobDescr");
 				jobDescr = jobDescr + " (" + t.FullName + ")";
 
-				resScript = this.modifyOperations(scheduler, operations, jobName, jobDescr, strOut.ToString(), false);
+				resScript = this.modifyOperations(scheduler, operations, jobName, jobDescr, strOut, false);
 			}
 		}
 
@@ -1241,7 +1241,7 @@ SELECT
 				string jobDescr = Utils.GetStringFromResources("UnpartitionTableJobDescr");
 				jobDescr = jobDescr + " (" + tbl.FullName + ")";
 
-				resScript = this.modifyOperations(scheduler, operations, jobName, jobDescr, strOut.ToString(), false);
+				resScript = this.modifyOperations(scheduler, operations, jobName, jobDescr, strOut, false);
 			}
 		}
 
@@ -1296,7 +1296,7 @@ SELECT
 				curOpEstColl.Add(fileGroup, ind, ind.PartitionScheme.Function.Type,  ind.PartitionedColumn, left, right);
 			}
 
-			res = Index.GetCreateIndexScript((IIndex)ind, fileGroup, true, ind.IsClustered, operations, m_connection);
+			res = Index.GetCreateIndexScript(ind, fileGroup, true, ind.IsClustered, operations, m_connection);
 			strOut += res;
 
 			operations.Add(string.Empty, OperationTypes.CloseLog, string.Empty);
@@ -1322,7 +1322,7 @@ SELECT
 					setQuotedIdentifier = true;
 				}
 
-				resScript = this.modifyOperations(scheduler, operations, jobName, jobDescr, strOut.ToString(), setQuotedIdentifier);
+				resScript = this.modifyOperations(scheduler, operations, jobName, jobDescr, strOut, setQuotedIdentifier);
 			}
 		}
 
@@ -1651,8 +1651,7 @@ s.schema_id=t.schema_id order by s.name, t.name";
 				if(tmptbl == null) throw new ApplicationException(Utils.GetStringFromResources("CouldNotFindTable"));
                 m_connection.CurrentTransaction = tmptr;
                 res = tmptbl.GetPartitionScript2(partitionKey, partitionScheme);
-				string resTemp = this.AlignNonclusteredIndexes(tmptbl, (PartitionScheme)partitionScheme, (Column)partitionKey);
-				res += resTemp;
+				res += this.AlignNonclusteredIndexes(tmptbl, (PartitionScheme)partitionScheme, (Column)partitionKey);
 			}
 			finally
 			{
@@ -1671,10 +1670,8 @@ s.schema_id=t.schema_id order by s.name, t.name";
 			{
 				if(!ind.IsClustered)
 				{
-					Index indexObj = (Index)ind;
-					string temp = Index.GetCreateIndexScript2(
+					res += Index.GetCreateIndexScript2(
 						ind, schemeToCreate, partitionKey, true, ind.IsClustered);
-					res += temp;
 					res += System.Environment.NewLine;
 				}
 			}

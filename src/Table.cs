@@ -453,7 +453,7 @@ WHERE (tbl.name = @TableName and SCHEMA_NAME(tbl.schema_id) = @TableSchema)";
 			{
 				if(i_f.IsClustered)
 				{
-					cl = i_f as IIndex;					
+					cl = i_f;					
 				}
 			}
 
@@ -515,7 +515,7 @@ WHERE (tbl.name = @TableName and SCHEMA_NAME(tbl.schema_id) = @TableSchema)";
 			{
 				if(i_f.IsClustered)
 				{
-					cl = i_f as IIndex;
+					cl = i_f;
 					break;
 				}
 			}
