@@ -2161,7 +2161,7 @@ s.schema_id=t.schema_id order by s.name, t.name";
 
 		public static string[] GetJobPrefixes()
 		{
-			return new string[]{"qcm_" + m_alterSchemePrefix, "qcm_" + m_makeIndexPartitionedPrefix, "qcm_" + m_makeTablePartitionedPrefix, "qcm_" + m_makeTableUnpartitionedPrefix, "qcm_" + m_makeIndexUnpartitionedPrefix, "qcm_" + m_slidingWindowPrefix};
+			return new string[]{m_jobPrefix + m_alterSchemePrefix, m_jobPrefix + m_makeIndexPartitionedPrefix, m_jobPrefix + m_makeTablePartitionedPrefix, m_jobPrefix + m_makeTableUnpartitionedPrefix, m_jobPrefix + m_makeIndexUnpartitionedPrefix, m_jobPrefix + m_slidingWindowPrefix};
 		}
 
         #region IServer Members
