@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 {
-	/// <summary>Jobs 1 to 4: connect, browse the server and the database, inspect objects.</summary>
+	/// <summary>Connect, browse the server and the database, inspect objects.</summary>
 	public class BrowseTests : IDisposable
 	{
 		readonly Host h = new Host();
@@ -14,7 +14,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 				: o is IPartitionFunction f ? f.Name : o is IPartitionScheme s ? s.Name : o is IIndex i ? i.Name : o is IColumn c ? c.Name : o is IFileGroup g ? g.Name : o is IDataType dt ? dt.Name : o.ToString()));
 
 		[Fact]
-		public void Job1_ConnectAndCheckTheServer()
+		public void ConnectAndCheckTheServer()
 		{
 			Assert.Equal("16.0.1000.6", h.Server.Version);
 			Assert.True(h.Server.IsValid);
@@ -36,7 +36,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job1_IsAllowedColumnRefusesLargeAndRowVersionTypes()
+		public void IsAllowedColumnRefusesLargeAndRowVersionTypes()
 		{
 			var orders = h.Table("Orders");
 			Assert.True(h.Server.IsAllowedColumn((IColumn)orders.Columns[0]));
@@ -61,7 +61,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		Column ColumnOf(string type, int length) => new Column((Connection)h.Server.Connection, "c", "", TypeId(type), TypeId(type), length, 0, 0, false, false);
 
 		[Fact]
-		public void Job2_BrowseServerResources()
+		public void BrowseServerResources()
 		{
 			Assert.Equal("PRIMARY,FG2011,FG2012,FG2013,FGArchive", Names(h.Server.FileGroups));
 			Assert.Single(h.Server.DriveList);
@@ -77,7 +77,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job3_BrowseADatabase()
+		public void BrowseADatabase()
 		{
 			var db = h.Database;
 			Assert.Equal("Customers,Events,Orders,Orders2011,Orders2012,OrdersStaging,Shipments", Names(db.Tables));
@@ -107,7 +107,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job4_InspectATable()
+		public void InspectATable()
 		{
 			var orders = h.Table("Orders");
 			Assert.Equal("OrderID int,OrderDate datetime,CustomerID int,Amount decimal(10, 2)",
@@ -143,7 +143,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job4_InspectAnIndexAndAFileGroup()
+		public void InspectAnIndexAndAFileGroup()
 		{
 			var index = h.Table("Orders").GetIndex("IX_Orders_CustomerID");
 			Assert.Equal("Orders", index.Parent.Name);
@@ -162,7 +162,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job4_PartitionBoundariesUnderRangeLeftAndRight()
+		public void PartitionBoundariesUnderRangeLeftAndRight()
 		{
 			// RANGE RIGHT (Orders): the first partition has no left boundary, the last no right one.
 			var orders = h.Table("Orders").Partitions.Cast<IPartition>().ToList();

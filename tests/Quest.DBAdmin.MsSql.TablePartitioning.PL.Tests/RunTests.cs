@@ -5,14 +5,14 @@ using Xunit;
 
 namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 {
-	/// <summary>Jobs 13, 15 and 16: sliding window, space estimation, executing operations.</summary>
+	/// <summary>Sliding window, space estimation, executing operations.</summary>
 	public class RunTests : IDisposable
 	{
 		readonly Host h = new Host();
 		public void Dispose() => h.Dispose();
 
 		[Fact]
-		public void Job13_SlidingWindowWithANewArchiveTable()
+		public void SlidingWindowWithANewArchiveTable()
 		{
 			var orders = h.Table("Orders");
 			Assert.True(h.Server.SlidingJobExistsForTable(orders));
@@ -37,7 +37,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job13_SlidingWindowWithAnExistingArchiveTableWeekly()
+		public void SlidingWindowWithAnExistingArchiveTableWeekly()
 		{
 			var orders = h.Table("Orders");
 			h.Server.MakeSlidingWindowScenario2(orders, h.Table("OrdersStaging"), orders.PartitionedColumn, orders.PartitionScheme, new DateTime(2014, 1, 1), 2,
@@ -48,7 +48,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job13_SlidingWindowOnADateMaskKeyAndItsRefusal()
+		public void SlidingWindowOnADateMaskKeyAndItsRefusal()
 		{
 			var shipments = h.Table("Shipments");
 			var key = (IColumn)shipments.Columns[1];
@@ -89,7 +89,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job15_EstimateSpaceOfAnExistingAndOfANewFileGroup()
+		public void EstimateSpaceOfAnExistingAndOfANewFileGroup()
 		{
 			var fg = h.Server.FileGroups.Add("FGNew");
 			fg.Files.Add("New1", Path.Combine(h.Sql.DataFolder, "New1.ndf"), FileGrowthTypes.Kilobyte, 512, 1024, 0);
@@ -109,7 +109,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job15_EstimateSpaceOfASplit()
+		public void EstimateSpaceOfASplit()
 		{
 			var orders = h.Table("Orders");
 			orders.PartitionScheme.Split(new DateTime(2013, 7, 1), h.FileGroup("FGArchive"));
@@ -120,7 +120,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job16_ExecuteOperationsInATransaction()
+		public void ExecuteOperationsInATransaction()
 		{
 			var customers = h.Table("Customers");
 			h.Server.PartitionTable(customers, h.NewScheme("Customers", new[] { 3 }, h.FileGroup("FG2011"), h.FileGroup("FG2012")), (IColumn)customers.Columns[0], null, out var ops, out _);
@@ -135,7 +135,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job16_FailingStatementRollsBackAndCancelStops()
+		public void FailingStatementRollsBackAndCancelStops()
 		{
 			var orders = h.Table("Orders");
 			h.Server.Switch(orders, 1, null, 0, null, "Orders2011", out var ops, out _);

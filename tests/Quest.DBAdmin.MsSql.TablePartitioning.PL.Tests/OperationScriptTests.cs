@@ -4,8 +4,8 @@ using Xunit;
 
 namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 {
-	/// <summary>Jobs 5 to 12 and 14: the scripts and operations of new storage and of each partitioning job.</summary>
-	public class JobScriptTests : IDisposable
+	/// <summary>The scripts and operations of new storage, of partitioning, splitting, merging, switching, scheduling and of converting a view.</summary>
+	public class OperationScriptTests : IDisposable
 	{
 		readonly Host h = new Host();
 		public void Dispose() => h.Dispose();
@@ -13,7 +13,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		static string Types(IOperationCollection ops) => string.Join(",", ops.Cast<IOperation>().Select(o => o.Type));
 
 		[Fact]
-		public void Job5_DesignNewStorage()
+		public void DesignNewStorage()
 		{
 			var fg = h.Server.FileGroups.Add("FGNew");
 			fg.Files.Add("New1", "/data/New1.ndf", FileGrowthTypes.Kilobyte, 512, 1024, 8192);
@@ -45,7 +45,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job5_SchemeNeedsAFileGroupForEachPartition()
+		public void SchemeNeedsAFileGroupForEachPartition()
 		{
 			var scheme = h.NewScheme("Id", new[] { 10, 20 }, h.FileGroup("FG2011"), h.FileGroup("FG2012"));
 			var ex = Assert.Throws<ApplicationException>(() => scheme.Script);
@@ -55,7 +55,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job5_GeneratedNamesSkipTakenAndProhibitedNames()
+		public void GeneratedNamesSkipTakenAndProhibitedNames()
 		{
 			var connection = (Connection)h.Server.Connection;
 			Assert.Equal("PF_Orders_datetime_1", h.Database.Functions.GenerateName("Orders", "datetime"));
@@ -68,7 +68,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job6_PartitionATable()
+		public void PartitionATable()
 		{
 			var fg = h.Server.FileGroups.Add("FGNew");
 			fg.Files.Add("New1", "/data/New1.ndf", FileGrowthTypes.Kilobyte, 512, 1024, 0);
@@ -82,7 +82,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job6_PartitionAHeapThroughATemporaryIndex()
+		public void PartitionAHeapThroughATemporaryIndex()
 		{
 			var shipments = h.Table("Shipments");
 			var scheme = h.NewScheme("Ship", new[] { 2 }, h.FileGroup("FG2011"), h.FileGroup("FG2012"));
@@ -94,7 +94,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job6_AlignIndexesTogetherOrSeparately()
+		public void AlignIndexesTogetherOrSeparately()
 		{
 			var customers = h.Table("Customers");
 			var key = (IColumn)customers.Columns[0];
@@ -111,7 +111,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job6_ClusteredIndexWithoutThePartitionColumnIsRefused()
+		public void ClusteredIndexWithoutThePartitionColumnIsRefused()
 		{
 			var customers = h.Table("Customers");
 			var scheme = h.NewScheme("Customers", new[] { 3 }, h.FileGroup("FG2011"), h.FileGroup("FG2012"));
@@ -120,7 +120,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job7_PartitionAnIndex()
+		public void PartitionAnIndex()
 		{
 			var customers = h.Table("Customers");
 			var scheme = h.NewScheme("Customers", new[] { 3 }, h.FileGroup("FG2011"), h.FileGroup("FG2012"));
@@ -130,7 +130,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job8_UnpartitionATable()
+		public void UnpartitionATable()
 		{
 			h.Server.UnpartitionTable(h.Table("Orders"), h.FileGroup("FGArchive"), null, out var ops, out var script);
 			script = Host.SameLineEnds(script);
@@ -141,7 +141,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job9_UnpartitionAnIndex()
+		public void UnpartitionAnIndex()
 		{
 			h.Server.UnpartitionIndex(h.Table("Orders").GetIndex("IX_Orders_CustomerID"), h.FileGroup("FGArchive"), null, out var ops, out var script);
 			Assert.Contains("CREATE  NONCLUSTERED INDEX [IX_Orders_CustomerID]\nON [dbo].[Orders]([CustomerID] ASC) INCLUDE([Amount], [OrderDate])\nWITH PAD_INDEX, FILLFACTOR=80 , DROP_EXISTING\nON [FGArchive]", Host.SameLineEnds(script));
@@ -149,7 +149,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job10_SplitAndMergeUnderRangeRight()
+		public void SplitAndMergeUnderRangeRight()
 		{
 			var orders = h.Table("Orders");
 			orders.PartitionScheme.Split(new DateTime(2014, 1, 1), h.FileGroup("FGArchive"));
@@ -173,7 +173,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job10_SplitAndMergeAnIndexUnderRangeLeft()
+		public void SplitAndMergeAnIndexUnderRangeLeft()
 		{
 			var events = h.Table("Events");
 			events.PartitionScheme.Split(250, h.FileGroup("FGArchive"));
@@ -190,7 +190,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job11_ValidateAndSwitchAPartition()
+		public void ValidateAndSwitchAPartition()
 		{
 			var orders = h.Table("Orders");
 			Assert.Equal(ValidateSwitchResults.TablesAtSamePosition, h.Server.ValidateSwitch(orders, h.Table("Orders"), 0));
@@ -207,7 +207,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job12_ScheduleAsAnAgentJob()
+		public void ScheduleAsAnAgentJob()
 		{
 			var scheduler = h.Server.CreateScheduler();
 			scheduler.FreqType = FreqTypes.RecursivePerWeek;
@@ -239,7 +239,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL.Tests
 		}
 
 		[Fact]
-		public void Job14_ConvertAPartitionedViewToATable()
+		public void ConvertAPartitionedViewToATable()
 		{
 			var view = (IPartitionedView)h.Database.PartitionedViews[0];
 			Assert.Equal("CREATE VIEW [dbo].[vOrders] AS\n    SELECT * FROM [dbo].[Orders2011]\nUNION ALL\n    SELECT * FROM [dbo].[Orders2012]\n", Host.SameLineEnds(view.Script));
