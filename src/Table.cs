@@ -31,6 +31,7 @@ namespace Quest.DBAdmin.MsSql.TablePartitioning.PL
 		const string s_TableParamName = "@TableName";
 		const string s_SchemaParamName = "@SchemaName";
 		const string s_objectIDParamName = "@ObjectID";
+		const string s_partitionParamName = "@Partition";
 
 		private int m_object_id;
 		private string m_name, m_owner;
@@ -257,10 +258,12 @@ where t.object_id={0}", s_objectIDParamName);
 				if (partition > 0)
 				{
 					cmd = cmd+" where $partition.{0}({1})={2}";
-					cmd = string.Format(cmd, Common.EscapeName(this.PartitionScheme.Function.Name),Common.EscapeName(this.PartitionedColumn.Name),partition);
+					cmd = string.Format(cmd, Common.EscapeName(this.PartitionScheme.Function.Name),Common.EscapeName(this.PartitionedColumn.Name),s_partitionParamName);
 				}
 				
 				SqlCommand command = new SqlCommand(cmd, m_connection.ConnectionObject);
+				if (partition > 0)
+					command.Parameters.AddWithValue(s_partitionParamName, partition);
 
 				reader = command.ExecuteReader();
 				reader.Read();
